@@ -189,9 +189,9 @@ namespace CalreMex
                 tipo = regTornerixValoreTornerix;
             }
 
-            // The final true and the null argument are passed through to the manager unchanged;
-            // their meaning lies in TornerixManager.
-            var xRispostaWebService = tornerixManager.GetAnagraficaPaziente(idPrestatore, codicefiscale, null, tipo, true);
+            // No sex is given; the endpoint is the host option (empty: the manager's default) and
+            // the registry type names the service.
+            var xRispostaWebService = tornerixManager.GetAnagraficaPaziente(idPrestatore, codicefiscale, null, getUrl("url_anagrafica"), true, 60000, null, null, null, false, null, tipo);
 
             XmlDocument XmlDoc = new XmlDocument();
             XmlDoc.LoadXml(xRispostaWebService);
@@ -281,11 +281,15 @@ namespace CalreMex
 
         private void invia59Bis(string xmlFlusso)
         {
-            string tipo = "59B";
-
             // Sent under the doctor's tax code with a 60000 ms timeout; each flow is sent by its
             // own call, so a failure part way leaves earlier flows already sent.
-            tornerixManager.InviaFlussi59Bis(user.CodiceFiscale, xmlFlusso, tipo, true, 60000, null, null, null, false, null, "InviaFlussi59Bis");
+            tornerixManager.InviaFlussi59Bis(user.CodiceFiscale, xmlFlusso, getUrl("url_flussi59bis"), true, 60000, null, null, null, false, null, "InviaFlussi59Bis");
+        }
+
+        private string getUrl(string opzione)
+        {
+            string url = millewin.GetOpzione(TipoOpzione.Risorsa, @"mw_gate\TORNERIX\" + opzione);
+            return string.IsNullOrEmpty(url) ? null : url;
         }
 
         private string getTemplate59Bis(DateTime dataEffettuazione, string idStrutturaPrestatore, string idVisitaRicovero, string idPrestatoreRichiedente, string idTipoQuery)

@@ -18,7 +18,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using Utility;
-using CalreMex.NRE;
 using log4net;
 using System.Web;
 using System.Xml.Serialization;
