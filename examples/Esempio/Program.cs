@@ -1,6 +1,7 @@
 // The example: does the host's part for one part of the back end, chosen by the argument, against
 // the replacement regional services (stubs/RegionServer) and the virtual smart card.
 using System;
+using System.Linq;
 using Stubs;
 
 namespace Esempio
@@ -17,9 +18,10 @@ namespace Esempio
                 switch (parte)
                 {
                     case "calremex": CalreMexDemo(server); return 0;
+                    case "59bis": Flussi59BisDemo(server); return 0;
                 }
             }
-            Console.WriteLine("Uso: Esempio.exe calremex");
+            Console.WriteLine("Uso: Esempio.exe calremex|59bis");
             return 1;
         }
 
@@ -53,6 +55,26 @@ namespace Esempio
             CalreMex.HistoryManager history = new CalreMex.HistoryManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "history.db3"));
             history.Write(Medico, pazienti[0], "GetEsenzioniPaziente", "richiesta", "risposta");
             Print("HistoryManager.Find (oggi)", history.Find(Medico, DateTime.Today, DateTime.Today, null).Count + " voci");
+        }
+    
+        static void Flussi59BisDemo(RegionServer server)
+        {
+            Millennium.Millewin.Contract.Millewin host = new Millennium.Millewin.Contract.Millewin();
+            host.Opzioni[@"Risorsa|mw_gate\TORNERIX\url_anagrafica"] = server.UrlOf(CalreMex.TornerixManager.URL_ANAGRAFICA);
+            host.Opzioni[@"Risorsa|mw_gate\TORNERIX\url_flussi59bis"] = server.UrlOf(CalreMex.TornerixManager.URL_FLUSSI59BIS);
+            host.IdPrivati["tornerix|101"] = "TX0000101";
+            LACN.Assistito59Bis bianchi = new LACN.Assistito59Bis { CodiceFiscale = "BNCGNN80A41H501U" };
+            bianchi.IdMw.IdEsa = "101";
+            bianchi.Visite.Add(new LACN.Visita { DataEffettuazione = new DateTime(2025, 3, 12, 10, 0, 0), Tipologia = LACN.Tipologia.PrelievoLabAnalisi });
+            bianchi.Ppips.Add(new LACN.PPIP { DataEffettuazione = new DateTime(2025, 4, 2, 16, 30, 0), Codice = "ModelloA" });
+            LACN.Assistito59Bis verdi = new LACN.Assistito59Bis { CodiceFiscale = "VRDLGU52C15L219X" };
+            verdi.Ricoveri.Add(new LACN.Ricovero { DataEffettuazione = new DateTime(2025, 2, 20, 8, 15, 0) });
+
+            // The sender asks for the card's PIN: the user types it into the dialog.
+            Millennium.Security.UserAtKeyboard.AnswerPin(Millennium.Security.SmartcardLibrary.CertificateManager.CardPin);
+            new CalreMex.Tornerix59BisSender().send(new System.Collections.Generic.List<LACN.Assistito59Bis> { bianchi, verdi }, new Beans.User { CodiceFiscale = Medico }, host);
+            foreach (var flusso in server.Flussi59Bis)
+                Print("Flusso ricevuto", string.Join(", ", flusso.Select(kv => kv.Key + "=" + kv.Value)));
         }
     }
 }
