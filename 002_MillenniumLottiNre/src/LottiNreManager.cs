@@ -64,7 +64,7 @@ namespace Millennium.LottiNre
 
         public LottiNreManager(LottiNreDao dao)
         {
-            string logCfgPath = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logCfg"), "LottiNRE.log.xml");
+            string logCfgPath = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logCfg"), "LottiNRE.log.xml");
             LoggerManager.AddToLogger("LottiNRE", new FileInfo(logCfgPath));
             logger = LogManager.GetLogger("LottiNRE", "LottiLogger");
 
@@ -76,7 +76,7 @@ namespace Millennium.LottiNre
             // Any non-empty name switches logging to the LottiNRC configuration, and the name also
             // becomes the database file.
             string logCfgName = System.String.IsNullOrEmpty(nome) ? "LottiNRE" : "LottiNRC";
-            string logCfgPath = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logCfg"), logCfgName + ".log.xml");
+            string logCfgPath = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logCfg"), logCfgName + ".log.xml");
 
             LoggerManager.AddToLogger(logCfgName, new FileInfo(logCfgPath));
             logger = LogManager.GetLogger(logCfgName, "LottiLogger");
@@ -296,19 +296,19 @@ namespace Millennium.LottiNre
 
                     // Rimaste adds up, over every batch, the numbers still left to hand out.
                     rimaste += lotto.TotNre - lotto.N;
-                    xmlLotto.AppendChild(xml.CreateElement("regione", lotto.CodRegione));
-                    xmlLotto.AppendChild(xml.CreateElement("raggruppamento", lotto.CodRagLotto));
-                    xmlLotto.AppendChild(xml.CreateElement("identificativo", lotto.IdentificativoLotto));
-                    xmlLotto.AppendChild(xml.CreateElement("codice", lotto.CodLotto));
+                    xmlLotto.AppendChild(CreaElemento(xml, "regione", lotto.CodRegione));
+                    xmlLotto.AppendChild(CreaElemento(xml, "raggruppamento", lotto.CodRagLotto));
+                    xmlLotto.AppendChild(CreaElemento(xml, "identificativo", lotto.IdentificativoLotto));
+                    xmlLotto.AppendChild(CreaElemento(xml, "codice", lotto.CodLotto));
                     // "hh" is the 12-hour clock with no AM/PM marker, so morning and afternoon
                     // times look the same.
-                    xmlLotto.AppendChild(xml.CreateElement("data", lotto.Data.ToString("yyyy-MM-dd hh:mm:ss")));
-                    xmlLotto.AppendChild(xml.CreateElement("min", Convert.ToString(lotto.MinProtocollo)));
-                    xmlLotto.AppendChild(xml.CreateElement("max", Convert.ToString(lotto.MaxProtocollo)));
-                    xmlLotto.AppendChild(xml.CreateElement("totali", Convert.ToString(lotto.TotNre)));
-                    xmlLotto.AppendChild(xml.CreateElement("erogati", Convert.ToString(lotto.N)));
-                    xmlLotto.AppendChild(xml.CreateElement("NRE", lotto.Nre));
-                    xmlLotto.AppendChild(xml.CreateElement("sDataUpd", lotto.DataUpd.ToString("yyyy-MM-dd hh:mm:ss")));
+                    xmlLotto.AppendChild(CreaElemento(xml, "data", lotto.Data.ToString("yyyy-MM-dd hh:mm:ss")));
+                    xmlLotto.AppendChild(CreaElemento(xml, "min", Convert.ToString(lotto.MinProtocollo)));
+                    xmlLotto.AppendChild(CreaElemento(xml, "max", Convert.ToString(lotto.MaxProtocollo)));
+                    xmlLotto.AppendChild(CreaElemento(xml, "totali", Convert.ToString(lotto.TotNre)));
+                    xmlLotto.AppendChild(CreaElemento(xml, "erogati", Convert.ToString(lotto.N)));
+                    xmlLotto.AppendChild(CreaElemento(xml, "NRE", lotto.Nre));
+                    xmlLotto.AppendChild(CreaElemento(xml, "sDataUpd", lotto.DataUpd.ToString("yyyy-MM-dd hh:mm:ss")));
 
                     string valido = (lotto.N < lotto.TotNre ? "true" : "false");
 
@@ -422,6 +422,13 @@ namespace Millennium.LottiNre
         }
 
         #region metodi privati
+
+        private static XmlElement CreaElemento(XmlDocument xml, string nome, string testo)
+        {
+            XmlElement elemento = xml.CreateElement(nome);
+            elemento.InnerText = testo;
+            return elemento;
+        }
    
         public string Nome { get; set; }
 

@@ -19,9 +19,10 @@ namespace Esempio
                 {
                     case "calremex": CalreMexDemo(server); return 0;
                     case "59bis": Flussi59BisDemo(server); return 0;
+                    case "lotti": LottiDemo(server); return 0;
                 }
             }
-            Console.WriteLine("Uso: Esempio.exe calremex|59bis");
+            Console.WriteLine("Uso: Esempio.exe calremex|59bis|lotti");
             return 1;
         }
 
@@ -75,6 +76,20 @@ namespace Esempio
             new CalreMex.Tornerix59BisSender().send(new System.Collections.Generic.List<LACN.Assistito59Bis> { bianchi, verdi }, new Beans.User { CodiceFiscale = Medico }, host);
             foreach (var flusso in server.Flussi59Bis)
                 Print("Flusso ricevuto", string.Join(", ", flusso.Select(kv => kv.Key + "=" + kv.Value)));
+        }
+    
+        static void LottiDemo(RegionServer server)
+        {
+            DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.Set("mw_gate", "sac_nre_url", server.UrlOf("https://mirservice.sanita.finanze.it/ricettaElettronicaServicesWeb/services/nreRichiestaLottoPort"));
+            string cartella = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lotti");
+            if (System.IO.Directory.Exists(cartella)) System.IO.Directory.Delete(cartella, true);
+            System.IO.Directory.CreateDirectory(cartella);
+            Millennium.LottiNre.LottiNreManager lotti = new Millennium.LottiNre.LottiNreManager("", cartella);
+            lotti.PrendiLottoSAC(Medico, "120", "1", null, "LOTTIUSR", "Segreta1", null, false);
+            for (int i = 0; i < 3; i++)
+                Print("DammiNre", lotti.DammiNre(Medico));
+            Millennium.LottiNre.InfoLotto info = lotti.GetInfoLotto(Medico);
+            Print("GetInfoLotto (rimaste " + info.Rimaste + ")", info.Xml);
         }
     }
 }

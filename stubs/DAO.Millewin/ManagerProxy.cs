@@ -1,7 +1,11 @@
 // Stand-in for the host's DAO.Millewin.ManagerProxy: the host's properties, certificates, debug log
-// and forced-exchange files. Properties hold what a test or the example sets; the debug log goes to
-// log4net; the forced-exchange lookup answers nothing, so every call reaches the network.
+// and forced-exchange files. Properties hold what a test or the example sets; certificates are files
+// under the program's folder or entries of the certificate stores; the debug log goes to log4net; the
+// forced-exchange lookup answers nothing, so every call reaches the network.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using DAO.Millewin.DataManager;
 
 namespace DAO.Millewin
@@ -18,6 +22,7 @@ namespace DAO.Millewin
         public PropertiesManager PropertiesManager { get; } = new PropertiesManager();
         public DebugLogManager DebugLogManager { get; } = new DebugLogManager();
         public DebugMessageManager DebugMessageManager { get; } = new DebugMessageManager();
+        public CertManager CertManager { get; } = new CertManager();
     }
 }
 
@@ -66,6 +71,32 @@ namespace DAO.Millewin.DataManager
         public string GetForcedExchangeFile(string module, string method, bool request)
         {
             return null;
+        }
+    }
+
+    public class CertManager
+    {
+        /// <summary>A certificate file of the region's resources (a path under the program's folder); null when absent.</summary>
+        public X509Certificate2 getResourceForRegion(string path, string region)
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path.Replace('\\', Path.DirectorySeparatorChar));
+            return File.Exists(file) ? new X509Certificate2(file) : null;
+        }
+
+        /// <summary>A certificate by serial number, from the LocalMachine store when localMachine, else CurrentUser.</summary>
+        public X509Certificate2 getResourceFromStore(string serialNumber, bool localMachine)
+        {
+            X509Store store = new X509Store(StoreName.My, localMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
+                return found.Count > 0 ? found[0] : null;
+            }
+            finally
+            {
+                store.Close();
+            }
         }
     }
 }

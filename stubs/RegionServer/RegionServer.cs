@@ -106,6 +106,7 @@ namespace Stubs
                 case "/InvioEventiGestioneNreMMG/v1": return Nre(request);
                 case "/aps/patsum": return Patsum(request);
                 case "/aps/acnFruitore": return Flusso59Bis(request);
+                case "/ricettaElettronicaServicesWeb/services/nreRichiestaLottoPort": return RichiestaLotto(headers, request);
                 case "/pdav3/PDA/RFC251-EventoClinicoReqResPort_RegioneTornerixSanita/InvioEvento": return Vaccini(headers, request);
             }
             throw new Fault(404, Soap11, "Servizio non disponibile: " + path);
