@@ -246,6 +246,7 @@ namespace Plugin_Tornerix
                 // Only "N" (new) and "E" (error) rows are fetched, oldest update first. "W" and
                 // "S" are therefore terminal: a row set to either is never sent again.
                 List<QueueEntry> entries = myDb.Get(tipi, statuses, null, null, null, orderByFields, null, null);
+                entries = gestisciCancellazioni(myDb, entries);
 
                 bool go_sleep = false;
 
@@ -874,7 +875,7 @@ namespace Plugin_Tornerix
         /// </summary>
         private string GetIdUniversale(string IdAssistitoMw) {
             try{
-                string id = Globals.Millewin.GetIdPrivatoMedTrackPaziente(ID, null);
+                string id = Globals.Millewin.GetIdPrivatoMedTrackPaziente(ID, IdAssistitoMw);
                 if (id.Contains(" "))
                     return null;
                 else

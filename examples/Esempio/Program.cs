@@ -15,14 +15,17 @@ namespace Esempio
             string parte = args.Length > 0 ? args[0] : "";
             using (RegionServer server = new RegionServer())
             {
+                // The NRE service's endpoint is a setting of the host.
+                DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.Set("NRE_WEBSERVICE_URL", "", server.UrlOf("https://apimed.regione.tornerix.it/InvioEventiGestioneNreMMG/v1"));
                 switch (parte)
                 {
                     case "calremex": CalreMexDemo(server); return 0;
                     case "59bis": Flussi59BisDemo(server); return 0;
                     case "lotti": LottiDemo(server); return 0;
+                    case "plugin": PluginDemo(server); return 0;
                 }
             }
-            Console.WriteLine("Uso: Esempio.exe calremex|59bis|lotti");
+            Console.WriteLine("Uso: Esempio.exe calremex|59bis|lotti|plugin");
             return 1;
         }
 
@@ -34,7 +37,6 @@ namespace Esempio
 
         static void CalreMexDemo(RegionServer server)
         {
-            DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.Set("NRE_WEBSERVICE_URL", "", server.UrlOf("https://apimed.regione.tornerix.it/InvioEventiGestioneNreMMG/v1"));
             // The host creates the COM class by its ProgId; here it is created directly.
             CalreMex.CalreMex com = new CalreMex.CalreMex();
             string[] pazienti = { "BNCGNN80A41H501U", "VRDLGU52C15L219X" };
@@ -90,6 +92,55 @@ namespace Esempio
                 Print("DammiNre", lotti.DammiNre(Medico));
             Millennium.LottiNre.InfoLotto info = lotti.GetInfoLotto(Medico);
             Print("GetInfoLotto (rimaste " + info.Rimaste + ")", info.Xml);
+        }
+    
+        /// <summary>What the host does with a plug-in once its licence allows it: here, one pass.</summary>
+        class PluginDietroLicenza : Plugin_Tornerix.Plugin
+        {
+            public PluginDietroLicenza() { Init(); }
+            public void Passata() { DoWork(); }
+        }
+
+        static void PluginDemo(RegionServer server)
+        {
+            Beans.User medico = new Beans.User { CodiceFiscale = Medico, Cognome = "ROSSI", Nome = "MARIO", CodiceRegionale = "MMG0042", CodiceAsl = "101", CodiceRegione = "090", IdMw = Eu.Dedalus.MilleCommons.Beans.Beans.IdMwUser.GetIdMw("MED1") };
+            Millennium.Millewin.Contract.Millewin host = new Millennium.Millewin.Contract.Millewin { User = medico };
+            host.Opzioni[@"Risorsa|mw_gate\TORNERIX\url_eprescription"] = server.UrlOf("https://apimed.regione.tornerix.it/InvioEventiePrescriptionMMG/v1");
+            host.Professionisti["MED1"] = medico;
+            Millennium.Queue.Consumer.Globals.User = medico;
+            Millennium.Queue.Consumer.Globals.Millewin = host;
+            string cartella = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "coda");
+            if (System.IO.Directory.Exists(cartella)) System.IO.Directory.Delete(cartella, true);
+            System.IO.Directory.CreateDirectory(cartella);
+            string connessione = "Data Source=" + System.IO.Path.Combine(cartella, "queue.db3");
+
+            Plugin_Tornerix.Plugin avviato = new Plugin_Tornerix.Plugin { Connection = connessione };
+            Print("Avvio del plug-in", avviato.Start() ? "licenza accettata" : "licenza rifiutata: il plug-in non parte (stato " + avviato.MainInterface.BackColor.Name + ")");
+
+            // Behind the licence check: the queue holds one send and one cancellation.
+            Func<string, string> nre = tipo => { var d = new System.Xml.XmlDocument(); d.LoadXml(new CalreMex.TornerixManager().GetNre(Medico, tipo, null, false, 10000, null, null, null, false, null, "")); return d.DocumentElement.InnerText; };
+            var invio = new MilleBridge.Queue.QueueEntry { Subtype = "I", PrescriptionId = "IMP0001", DataSend = "<parameter name=\"IdImpegnativaMw\">IMP0001</parameter><parameter name=\"IdAssistitoMw\">101</parameter><parameter name=\"Nre\">" + nre("AL") + "</parameter>" };
+            var annullamento = new MilleBridge.Queue.QueueEntry { Subtype = "D", PrescriptionId = "IMP0003", Data = nre("AL") };
+            using (var coda = new MilleBridge.Queue.QueueConsumerDao(connessione))
+            {
+                foreach (var voce in new[] { invio, annullamento })
+                {
+                    voce.Tipo = Plugin_Tornerix.Plugin.ID;
+                    voce.Status = "N";
+                    voce.UserIdMw = medico.IdMw;
+                    voce.DateUpd = DateTime.Now;
+                    coda.Insert(voce);
+                }
+            }
+            PluginDietroLicenza plugin = new PluginDietroLicenza { Connection = connessione };
+            plugin.Passata();
+            using (var coda = new MilleBridge.Queue.QueueConsumerDao(connessione))
+                foreach (var voce in coda.Get(new System.Collections.Generic.List<string> { Plugin_Tornerix.Plugin.ID }, new System.Collections.Generic.List<string> { "N", "E", "W", "S" }, null, null, null, new System.Collections.Generic.List<string> { "date_upd" }, null, null))
+                    Print("Voce " + voce.Id + " (" + (voce.Subtype == "D" ? "annullamento" : "invio") + ")", "stato " + voce.Status + ": " + voce.Response);
+            foreach (var notifica in plugin.Notifications)
+                Print("Notifica (" + notifica.Type + ")", notifica.Message);
+            foreach (var cda in server.Prescrizioni)
+                Print("CDA ricevuto dalla Regione per NRE " + cda.Key, cda.Value.OuterXml);
         }
     }
 }

@@ -82,6 +82,11 @@ namespace Stubs
                     status = f.Status;
                     answer = FaultEnvelope(f.EnvelopeNs, f.Message);
                 }
+                catch (HttpAnswer a)
+                {
+                    status = a.Status;
+                    answer = a.Message;
+                }
                 catch (Exception e)
                 {
                     status = 500;
@@ -107,6 +112,7 @@ namespace Stubs
                 case "/aps/patsum": return Patsum(request);
                 case "/aps/acnFruitore": return Flusso59Bis(request);
                 case "/ricettaElettronicaServicesWeb/services/nreRichiestaLottoPort": return RichiestaLotto(headers, request);
+                case "/InvioEventiePrescriptionMMG/v1": return EPrescription(request);
                 case "/pdav3/PDA/RFC251-EventoClinicoReqResPort_RegioneTornerixSanita/InvioEvento": return Vaccini(headers, request);
             }
             throw new Fault(404, Soap11, "Servizio non disponibile: " + path);
@@ -273,6 +279,17 @@ namespace Stubs
                 ? "<soap:Fault><soap:Code><soap:Value>soap:Sender</soap:Value></soap:Code><soap:Reason><soap:Text xml:lang=\"it\">" + Escape(text) + "</soap:Text></soap:Reason></soap:Fault>"
                 : "<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + Escape(text) + "</faultstring></soap:Fault>";
             return Envelope(ns, fault);
+        }
+
+        /// <summary>An answer with an error status whose body is given whole.</summary>
+        private class HttpAnswer : Exception
+        {
+            public HttpAnswer(int status, string body) : base(body)
+            {
+                Status = status;
+            }
+
+            public int Status { get; }
         }
 
         private class Fault : Exception
