@@ -40,8 +40,8 @@ namespace Millennium.LottiNre
 
         public bool EsisteLotto(string cf, string codRegione, string codRagLotto, string identificativoLotto, string codLotto, int minProtocollo)
         {
-            return Query("SELECT " + Colonne + " FROM LOTTI WHERE " + ChiaveLotto + " AND MIN_PROTOCOLLO = @minProtocollo",
-                "@cf", cf, "@codRegione", codRegione, "@codRagLotto", codRagLotto, "@identificativoLotto", identificativoLotto, "@codLotto", codLotto, "@minProtocollo", minProtocollo).Count > 0;
+            return Scalar("SELECT 1 FROM LOTTI WHERE " + ChiaveLotto + " AND MIN_PROTOCOLLO = @minProtocollo",
+                "@cf", cf, "@codRegione", codRegione, "@codRagLotto", codRagLotto, "@identificativoLotto", identificativoLotto, "@codLotto", codLotto, "@minProtocollo", minProtocollo) != null;
         }
 
         public Lotto GetLotto(string cf, string codRegione, string codRagLotto, string identificativoLotto, string codLotto)
