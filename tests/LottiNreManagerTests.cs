@@ -70,6 +70,40 @@ namespace Tests
         }
 
         [Fact]
+        public void PrendiLottoSAC_RegionalClientsUnderANamedStore()
+        {
+            // Log repositories last as long as their AppDomain: a new one holds only what the named store makes.
+            foreach (string regione in new[] { "010", "070" })
+            {
+                AppDomain domain = AppDomain.CreateDomain("NamedStore" + regione, null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    domain.SetData("url", lottiUrl);
+                    domain.SetData("dir", Path.Combine(dir, regione));
+                    domain.SetData("regione", regione);
+                    domain.DoCallBack(NamedStoreFetchesABatch);
+                    Assert.Equal(regione, (string)domain.GetData("lotto"));
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
+            }
+        }
+
+        private static void NamedStoreFetchesABatch()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            string regione = (string)domain.GetData("regione");
+            foreach (string key in new[] { "SIRPE_url_lotti_nre", "SAL_url_RecuperoLotti" })
+                ManagerProxy.getInstance().PropertiesManager.Set("mw_gate", key, (string)domain.GetData("url"));
+            Directory.CreateDirectory((string)domain.GetData("dir"));
+            LottiNreManager named = new LottiNreManager("NRC", (string)domain.GetData("dir"));
+            named.PrendiLottoSAC(Medico, regione, "1", null, User, Pwd, null, false);
+            domain.SetData("lotto", named.GetListaLottiValidi(Medico).Single().CodRegione);
+        }
+
+        [Fact]
         public void PrendiLottoSAC_UrlFromArgumentOrSetting()
         {
             PropertiesManager properties = ManagerProxy.getInstance().PropertiesManager;

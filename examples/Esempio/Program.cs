@@ -117,30 +117,28 @@ namespace Esempio
             Plugin_Tornerix.Plugin avviato = new Plugin_Tornerix.Plugin { Connection = connessione };
             Print("Avvio del plug-in", avviato.Start() ? "licenza accettata" : "licenza rifiutata: il plug-in non parte (stato " + avviato.MainInterface.BackColor.Name + ")");
 
-            // Behind the licence check: the queue holds one send and one cancellation.
-            Func<string, string> nre = tipo => { var d = new System.Xml.XmlDocument(); d.LoadXml(new CalreMex.TornerixManager().GetNre(Medico, tipo, null, false, 10000, null, null, null, false, null, "")); return d.DocumentElement.InnerText; };
-            var invio = new MilleBridge.Queue.QueueEntry { Subtype = "I", PrescriptionId = "IMP0001", DataSend = "<parameter name=\"IdImpegnativaMw\">IMP0001</parameter><parameter name=\"IdAssistitoMw\">101</parameter><parameter name=\"Nre\">" + nre("AL") + "</parameter>" };
-            var annullamento = new MilleBridge.Queue.QueueEntry { Subtype = "D", PrescriptionId = "IMP0003", Data = nre("AL") };
-            using (var coda = new MilleBridge.Queue.QueueConsumerDao(connessione))
-            {
-                foreach (var voce in new[] { invio, annullamento })
-                {
-                    voce.Tipo = Plugin_Tornerix.Plugin.ID;
-                    voce.Status = "N";
-                    voce.UserIdMw = medico.IdMw;
-                    voce.DateUpd = DateTime.Now;
-                    coda.Insert(voce);
-                }
-            }
+            // Behind the licence check: one pass sends IMP0001, the next cancels it under its NRE.
+            string nre = System.Xml.Linq.XElement.Parse(new CalreMex.TornerixManager().GetNre(Medico, "AL", null, false, 10000, null, null, null, false, null, "")).Value;
             PluginDietroLicenza plugin = new PluginDietroLicenza { Connection = connessione };
-            plugin.Passata();
-            using (var coda = new MilleBridge.Queue.QueueConsumerDao(connessione))
-                foreach (var voce in coda.Get(new System.Collections.Generic.List<string> { Plugin_Tornerix.Plugin.ID }, new System.Collections.Generic.List<string> { "N", "E", "W", "S" }, null, null, null, new System.Collections.Generic.List<string> { "date_upd" }, null, null))
-                    Print("Voce " + voce.Id + " (" + (voce.Subtype == "D" ? "annullamento" : "invio") + ")", "stato " + voce.Status + ": " + voce.Response);
-            foreach (var notifica in plugin.Notifications)
-                Print("Notifica (" + notifica.Type + ")", notifica.Message);
-            foreach (var cda in server.Prescrizioni)
-                Print("CDA ricevuto dalla Regione per NRE " + cda.Key, cda.Value.OuterXml);
+            foreach (var voce in new[] {
+                new MilleBridge.Queue.QueueEntry { Subtype = "I", PrescriptionId = "IMP0001", DataSend = "<parameter name=\"IdImpegnativaMw\">IMP0001</parameter><parameter name=\"IdAssistitoMw\">101</parameter><parameter name=\"Nre\">" + nre + "</parameter>" },
+                new MilleBridge.Queue.QueueEntry { Subtype = "D", PrescriptionId = "IMP0001", Data = nre } })
+            {
+                voce.Tipo = Plugin_Tornerix.Plugin.ID;
+                voce.Status = "N";
+                voce.UserIdMw = medico.IdMw;
+                voce.DateUpd = DateTime.Now;
+                using (var coda = new MilleBridge.Queue.QueueConsumerDao(connessione))
+                    coda.Insert(voce);
+                plugin.Notifications.Clear();
+                plugin.Passata();
+                using (var coda = new MilleBridge.Queue.QueueConsumerDao(connessione))
+                    foreach (var letta in coda.Get(new System.Collections.Generic.List<string> { Plugin_Tornerix.Plugin.ID }, new System.Collections.Generic.List<string> { "N", "E", "W", "S" }, null, null, null, new System.Collections.Generic.List<string> { "date_upd" }, null, null).Where(v => v.Subtype == voce.Subtype))
+                        Print("Voce " + letta.Id + " (" + (voce.Subtype == "D" ? "annullamento" : "invio") + ")", "stato " + letta.Status + ": " + letta.Response);
+                foreach (var notifica in plugin.Notifications)
+                    Print("Notifica (" + notifica.Type + ")", notifica.Message);
+                Print("CDA tenuto dalla Regione per NRE " + nre, server.Prescrizioni.ContainsKey(nre) ? server.Prescrizioni[nre].OuterXml : "nessuno");
+            }
         }
     }
 }

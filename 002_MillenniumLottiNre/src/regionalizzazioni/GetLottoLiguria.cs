@@ -19,11 +19,12 @@ namespace  Millennium.LottiNre.regionalizzazioni
 		/// This instance field hides the static loggerRequest of the base, so the exchange trace
 		/// goes to the Liguria logger.
 		/// </summary>
-		private ILog loggerRequest = LogManager.GetLogger("LottiNRE", "LottiLiguriaLogger");
+		private ILog loggerRequest;
 
 
 		public GetLottoLiguria():base(false)
 		{
+			loggerRequest = LogManager.GetLogger("LottiNRE", "LottiLiguriaLogger");
 
         }
 

@@ -22,11 +22,12 @@ namespace  Millennium.LottiNre.regionalizzazioni
 		/// <summary>
 		/// Hides the static base logger so traces go to the Piemonte logger.
 		/// </summary>
-		private ILog loggerRequest = LogManager.GetLogger("LottiNRE", "LottiPiemonteLogger");
+		private ILog loggerRequest;
 		private string MSG_SERV_CRED_NOT_VALID = "Credenziali non valide (utente errato, password errata)" + Environment.NewLine + "Controllare e rinnovare la password collegandosi al portale regionale.";
 
 		public GetLottoPiemonte():base(false)
 		{
+			loggerRequest = LogManager.GetLogger("LottiNRE", "LottiPiemonteLogger");
         }
 
         public override LottoRicevutaNRE PrendiLotto(string cfMedico, string codRegione, string identificativoLotto, string user, string pwd, string ProxyServer = "", string ProxyUser = "", string ProxyPassword = "")
