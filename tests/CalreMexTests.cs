@@ -16,17 +16,17 @@ namespace Tests
 
         private string Lista(string dal, string al, StatoPazienti stato, string medico = Medico)
         {
-            return com.GetListaPazienti(medico, dal, al, stato, Url(TornerixManager.URL_LISTAPAZIENTI), false, 10000, null, null, null);
+            return com.GetListaPazienti(medico, dal, al, stato, Url(TornerixManager.URL_LISTAPAZIENTI), false, 10, null, null, null);
         }
 
         private string Anagrafica(string cf, string sesso)
         {
-            return com.GetAnagraficaPaziente(Medico, cf, sesso, Url(TornerixManager.URL_ANAGRAFICA), false, 10000, null, null, null);
+            return com.GetAnagraficaPaziente(Medico, cf, sesso, Url(TornerixManager.URL_ANAGRAFICA), false, 10, null, null, null);
         }
 
         private string Nre(string medico, string tipo)
         {
-            return com.GetNre(medico, tipo, "http://unused", false, 10000, null, null, null);
+            return com.GetNre(medico, tipo, "http://unused", false, 10, null, null, null);
         }
 
         [Fact]
@@ -39,8 +39,12 @@ namespace Tests
             manager.GetCertificate(Medico, false, out CardData _);
             SmartcardManager.GetManager().CardInserted = false;
             Assert.False(com.CardPresent);
-            Exception e = Assert.Throws<Exception>(() => manager.GetListaPazienti(Medico, null, null, StatoPazienti.Scelto, Url(TornerixManager.URL_LISTAPAZIENTI), false, 10000, null, null, null, false, null, ""));
+            Exception e = Assert.Throws<Exception>(() => manager.GetListaPazienti(Medico, null, null, StatoPazienti.Scelto, Url(TornerixManager.URL_LISTAPAZIENTI), false, 10, null, null, null, false, null, ""));
             Assert.Contains("nessuna carta trovata", e.Message);
+
+            manager.ClearCertificate(Medico);
+            e = Assert.Throws<Exception>(() => manager.GetCertificate(Medico, false, out CardData _));
+            Assert.Equal("Certificato del medico non disponibile", e.Message);
         }
 
         [Fact]
@@ -100,7 +104,7 @@ namespace Tests
             Assert.Equal("getAnagraficaPazienteResponse", doc.DocumentElement.LocalName);
             Assert.Equal("TX0000101", doc.DocumentElement.GetAttribute("InternoId"));
 
-            string byId = com.GetAnagraficaPazienteById(Medico, "TX0000102", Url(TornerixManager.URL_ANAGRAFICA), false, 10000, null, null, null);
+            string byId = com.GetAnagraficaPazienteById(Medico, "TX0000102", Url(TornerixManager.URL_ANAGRAFICA), false, 10, null, null, null);
             Assert.Contains("<cf>" + Verdi + "</cf>", byId);
         }
 
@@ -116,8 +120,8 @@ namespace Tests
         [Fact]
         public void GetEsenzioniPaziente_ListsTheExemptions()
         {
-            Assert.Contains("codice=\"048\"", com.GetEsenzioniPaziente(Medico, Bianchi, Url(TornerixManager.URL_ESENZIONI), false, 10000, null, null, null));
-            Assert.Equal("", com.GetEsenzioniPaziente(Medico, "ZZZZZZ00A00Z000Z", Url(TornerixManager.URL_ESENZIONI), false, 10000, null, null, null));
+            Assert.Contains("codice=\"048\"", com.GetEsenzioniPaziente(Medico, Bianchi, Url(TornerixManager.URL_ESENZIONI), false, 10, null, null, null));
+            Assert.Equal("", com.GetEsenzioniPaziente(Medico, "ZZZZZZ00A00Z000Z", Url(TornerixManager.URL_ESENZIONI), false, 10, null, null, null));
         }
 
         [Fact]
@@ -129,7 +133,7 @@ namespace Tests
             Assert.Equal(15, nre.Length);
             Assert.StartsWith("090A11", nre);
 
-            NrePacchetto p = new TornerixManager().GetListaNreAssegnati(Medico, null, false, 10000, null, null, null, false, null, "").Single();
+            NrePacchetto p = new TornerixManager().GetListaNreAssegnati(Medico, null, false, 10, null, null, null, false, null, "").Single();
             Assert.Equal(nre, p.CodRegione + p.CodRagPacchetto + p.IdentificativoPacchetto + p.CodPacchetto + p.PrimoNrePacchetto);
         }
 
@@ -137,7 +141,7 @@ namespace Tests
         public void GetNre_TypeFourPackAndUnknownDoctor()
         {
             Nre(Medico, "DM");
-            NrePacchetto p = new TornerixManager().GetListaNreAssegnati(Medico, null, false, 10000, null, null, null, false, null, "").Single();
+            NrePacchetto p = new TornerixManager().GetListaNreAssegnati(Medico, null, false, 10, null, null, null, false, null, "").Single();
             Assert.Equal("4", p.IdentificativoPacchetto);
             Assert.Equal("00042", p.CodPacchetto);
             Assert.Equal("0001", p.PrimoNrePacchetto);
@@ -148,20 +152,20 @@ namespace Tests
         [Fact]
         public void InviaPatientSummary_IsKeptAndAcknowledged()
         {
-            string ack = com.InviaPatientSummary(Medico, "<ClinicalDocument>" + Bianchi + "</ClinicalDocument>", Url(TornerixManager.URL_PATSUM), false, 10000, null, null, null);
+            string ack = com.InviaPatientSummary(Medico, "<ClinicalDocument>" + Bianchi + "</ClinicalDocument>", Url(TornerixManager.URL_PATSUM), false, 10, null, null, null);
 
             string id = server.PatientSummary.Keys.Single();
             Assert.Contains("<idDocumento>" + id + "</idDocumento>", ack);
             Assert.Contains(Bianchi, server.PatientSummary[id]);
-            Assert.Contains("Patient summary vuoto", com.InviaPatientSummary(Medico, "", Url(TornerixManager.URL_PATSUM), false, 10000, null, null, null));
+            Assert.Contains("Patient summary vuoto", com.InviaPatientSummary(Medico, "", Url(TornerixManager.URL_PATSUM), false, 10, null, null, null));
         }
 
         [Fact]
         public void GetLibrettoVaccinalePaziente_ListsTheVaccinations()
         {
             string url = Url(TornerixManager.URL_VACCINI_SERVIZIO);
-            Assert.Contains("J07BX03", com.GetLibrettoVaccinalePaziente(Medico, Medico, Bianchi, url, false, 10000, null, null, null));
-            Assert.Contains("Assistito non trovato", com.GetLibrettoVaccinalePaziente(Medico, Medico, "ZZZZZZ00A00Z000Z", url, false, 10000, null, null, null));
+            Assert.Contains("J07BX03", com.GetLibrettoVaccinalePaziente(Medico, Medico, Bianchi, url, false, 10, null, null, null));
+            Assert.Contains("Assistito non trovato", com.GetLibrettoVaccinalePaziente(Medico, Medico, "ZZZZZZ00A00Z000Z", url, false, 10, null, null, null));
         }
     }
 }

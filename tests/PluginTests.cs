@@ -57,7 +57,7 @@ namespace Tests
 
         private string NuovoNre()
         {
-            string answer = new TornerixManager().GetNre(Medico, "AL", null, false, 10000, null, null, null, false, null, "");
+            string answer = new TornerixManager().GetNre(Medico, "AL", null, false, 10, null, null, null, false, null, "");
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(answer);
             return doc.DocumentElement.InnerText;

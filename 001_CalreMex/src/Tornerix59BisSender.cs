@@ -191,7 +191,7 @@ namespace CalreMex
 
             // No sex is given; the endpoint is the host option (empty: the manager's default) and
             // the registry type names the service.
-            var xRispostaWebService = tornerixManager.GetAnagraficaPaziente(idPrestatore, codicefiscale, null, getUrl("url_anagrafica"), true, 60000, null, null, null, false, null, tipo);
+            var xRispostaWebService = tornerixManager.GetAnagraficaPaziente(idPrestatore, codicefiscale, null, getUrl("url_anagrafica"), true, 60, null, null, null, false, null, tipo);
 
             XmlDocument XmlDoc = new XmlDocument();
             XmlDoc.LoadXml(xRispostaWebService);
@@ -281,9 +281,9 @@ namespace CalreMex
 
         private void invia59Bis(string xmlFlusso)
         {
-            // Sent under the doctor's tax code with a 60000 ms timeout; each flow is sent by its
+            // Sent under the doctor's tax code with a 60 s timeout; each flow is sent by its
             // own call, so a failure part way leaves earlier flows already sent.
-            tornerixManager.InviaFlussi59Bis(user.CodiceFiscale, xmlFlusso, getUrl("url_flussi59bis"), true, 60000, null, null, null, false, null, "InviaFlussi59Bis");
+            tornerixManager.InviaFlussi59Bis(user.CodiceFiscale, xmlFlusso, getUrl("url_flussi59bis"), true, 60, null, null, null, false, null, "InviaFlussi59Bis");
         }
 
         private string getUrl(string opzione)

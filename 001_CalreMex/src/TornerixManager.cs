@@ -1043,6 +1043,7 @@ namespace CalreMex
         public void ClearCertificate(string cfMedico)
         {
             ClearCertificateIdFromFile(cfMedico);
+            _certificate = null;
             if (_cardData != null)
             {
                 _cardData = null;
@@ -1489,7 +1490,7 @@ namespace CalreMex
             }
             
             request.KeepAlive=false;
-            request.Timeout = timeout;
+            request.Timeout = timeout * 1000;
             request.Method = "POST";
             request.ContentType = "text/xml;charset=UTF-8";
             if (!string.IsNullOrEmpty(contentType))

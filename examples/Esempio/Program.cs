@@ -42,19 +42,19 @@ namespace Esempio
             string[] pazienti = { "BNCGNN80A41H501U", "VRDLGU52C15L219X" };
             Print("ContaLettori / CardPresent", com.ContaLettori + " / " + com.CardPresent);
             Print("GetCertificate", com.GetCertificate(Medico, false));
-            Print("GetListaPazienti (scelti)", com.GetListaPazienti(Medico, null, null, CalreMex.StatoPazienti.Scelto, server.UrlOf(CalreMex.TornerixManager.URL_LISTAPAZIENTI), false, 10000, null, null, null));
+            Print("GetListaPazienti (scelti)", com.GetListaPazienti(Medico, null, null, CalreMex.StatoPazienti.Scelto, server.UrlOf(CalreMex.TornerixManager.URL_LISTAPAZIENTI), false, 10, null, null, null));
             foreach (string cf in pazienti)
             {
-                Print("GetAnagraficaPaziente " + cf, com.GetAnagraficaPaziente(Medico, cf, null, server.UrlOf(CalreMex.TornerixManager.URL_ANAGRAFICA), false, 10000, null, null, null));
-                Print("GetEsenzioniPaziente " + cf, com.GetEsenzioniPaziente(Medico, cf, server.UrlOf(CalreMex.TornerixManager.URL_ESENZIONI), false, 10000, null, null, null));
-                Print("GetLibrettoVaccinalePaziente " + cf, com.GetLibrettoVaccinalePaziente(Medico, Medico, cf, server.UrlOf(CalreMex.TornerixManager.URL_VACCINI_SERVIZIO), false, 10000, null, null, null));
+                Print("GetAnagraficaPaziente " + cf, com.GetAnagraficaPaziente(Medico, cf, null, server.UrlOf(CalreMex.TornerixManager.URL_ANAGRAFICA), false, 10, null, null, null));
+                Print("GetEsenzioniPaziente " + cf, com.GetEsenzioniPaziente(Medico, cf, server.UrlOf(CalreMex.TornerixManager.URL_ESENZIONI), false, 10, null, null, null));
+                Print("GetLibrettoVaccinalePaziente " + cf, com.GetLibrettoVaccinalePaziente(Medico, Medico, cf, server.UrlOf(CalreMex.TornerixManager.URL_VACCINI_SERVIZIO), false, 10, null, null, null));
             }
-            Print("GetAnagraficaPazienteById TX0000102", com.GetAnagraficaPazienteById(Medico, "TX0000102", server.UrlOf(CalreMex.TornerixManager.URL_ANAGRAFICA), false, 10000, null, null, null));
-            Print("GetNre AL", com.GetNre(Medico, "AL", null, false, 10000, null, null, null));
-            Print("GetNre DM", com.GetNre(Medico, "DM", null, false, 10000, null, null, null));
-            foreach (CalreMex.NrePacchetto p in new CalreMex.TornerixManager().GetListaNreAssegnati(Medico, null, false, 10000, null, null, null, false, null, "VerificaPackNRE"))
+            Print("GetAnagraficaPazienteById TX0000102", com.GetAnagraficaPazienteById(Medico, "TX0000102", server.UrlOf(CalreMex.TornerixManager.URL_ANAGRAFICA), false, 10, null, null, null));
+            Print("GetNre AL", com.GetNre(Medico, "AL", null, false, 10, null, null, null));
+            Print("GetNre DM", com.GetNre(Medico, "DM", null, false, 10, null, null, null));
+            foreach (CalreMex.NrePacchetto p in new CalreMex.TornerixManager().GetListaNreAssegnati(Medico, null, false, 10, null, null, null, false, null, "VerificaPackNRE"))
                 Print("NRE assegnato", p.CodRegione + " " + p.CodRagPacchetto + " " + p.IdentificativoPacchetto + " " + p.CodPacchetto + " " + p.PrimoNrePacchetto);
-            Print("InviaPatientSummary", com.InviaPatientSummary(Medico, "<ClinicalDocument><recordTarget>" + pazienti[0] + "</recordTarget></ClinicalDocument>", server.UrlOf(CalreMex.TornerixManager.URL_PATSUM), false, 10000, null, null, null));
+            Print("InviaPatientSummary", com.InviaPatientSummary(Medico, "<ClinicalDocument><recordTarget>" + pazienti[0] + "</recordTarget></ClinicalDocument>", server.UrlOf(CalreMex.TornerixManager.URL_PATSUM), false, 10, null, null, null));
             CalreMex.HistoryManager history = new CalreMex.HistoryManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "history.db3"));
             history.Write(Medico, pazienti[0], "GetEsenzioniPaziente", "richiesta", "risposta");
             Print("HistoryManager.Find (oggi)", history.Find(Medico, DateTime.Today, DateTime.Today, null).Count + " voci");
@@ -118,7 +118,7 @@ namespace Esempio
             Print("Avvio del plug-in", avviato.Start() ? "licenza accettata" : "licenza rifiutata: il plug-in non parte (stato " + avviato.MainInterface.BackColor.Name + ")");
 
             // Behind the licence check: one pass sends IMP0001, the next cancels it under its NRE.
-            string nre = System.Xml.Linq.XElement.Parse(new CalreMex.TornerixManager().GetNre(Medico, "AL", null, false, 10000, null, null, null, false, null, "")).Value;
+            string nre = System.Xml.Linq.XElement.Parse(new CalreMex.TornerixManager().GetNre(Medico, "AL", null, false, 10, null, null, null, false, null, "")).Value;
             PluginDietroLicenza plugin = new PluginDietroLicenza { Connection = connessione };
             foreach (var voce in new[] {
                 new MilleBridge.Queue.QueueEntry { Subtype = "I", PrescriptionId = "IMP0001", DataSend = "<parameter name=\"IdImpegnativaMw\">IMP0001</parameter><parameter name=\"IdAssistitoMw\">101</parameter><parameter name=\"Nre\">" + nre + "</parameter>" },
