@@ -143,6 +143,11 @@ namespace Tests
             Assert.Equal(LottiNreManager.LOTTI_ERR_DATI_KO, Refused(() => manager.AggiungiLotto(Medico, DateTime.Now, "120", "B2", "1", "00123", 0, 0)).Code);
             Assert.Equal(LottiNreManager.LOTTI_ERR_DATI_KO, Refused(() => manager.AggiungiLotto(Medico, DateTime.Now, "12", "B2", "1", "000123", 0, 0)).Code);
             Assert.Equal(LottiNreManager.LOTTI_ERR_MINMAX_KO, Refused(() => manager.AggiungiLotto(Medico, DateTime.Now, "120", "B2", "1", "000124", 0, 1000)).Code);
+            Assert.Equal(LottiNreManager.LOTTI_ERR_MINMAX_KO, Refused(() => manager.AggiungiLotto(Medico, DateTime.Now, "120", "B2", "2", "00124", 0, 10000)).Code);
+            Assert.Equal(LottiNreManager.LOTTI_ERR_MINMAX_KO, Refused(() => manager.AggiungiLotto(Medico, DateTime.Now, "120", "B2", "3", "0124", 0, 100000)).Code);
+
+            manager.AggiungiLotto(Medico, DateTime.Now, "120", "B2", "4", "", 0, 0);
+            Assert.Equal("120B24000000000", manager.GetListaLottiValidi(Medico).Single(l => l.IdentificativoLotto == "4").Nre);
         }
 
         [Fact]

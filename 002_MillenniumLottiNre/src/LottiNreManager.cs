@@ -519,8 +519,8 @@ namespace Millennium.LottiNre
 
         /// <summary>
         /// Batch type 0-4 fixes the length of codLotto and the batch size: type 4 needs an empty
-        /// codLotto, 2 and 3 give 1000000000 numbers. The region code must be 3 characters and the
-        /// grouping code 2.
+        /// codLotto, 2 and 3 give 10000 and 100000 numbers. The region code must be 3 characters and
+        /// the grouping code 2.
         /// </summary>
         private bool CheckLotto(string codRegione, string codRagLotto, string identificativoLotto, string codLotto, out int minProtocollo, out int maxProtocollo, out int totNre)
         {
@@ -541,11 +541,11 @@ namespace Millennium.LottiNre
                     break;
                 case @"2":
                     if (len != 5) return false;
-                    totNre = 1000000000;
+                    totNre = 10000;
                     break;
                 case @"3":
                     if (len != 4) return false;
-                    totNre = 1000000000;
+                    totNre = 100000;
                     break;
                 case @"4":
                     if (len != 0) return false;
@@ -563,9 +563,8 @@ namespace Millennium.LottiNre
             if (!Int32.TryParse(identificativoLotto, out i)) return false;
 
             int codL = 0;
-            // codLotto must be numeric, so an empty one makes TryParse fail and type 4 never
-            // passes this check.
-            if (!Int32.TryParse(codLotto, out codL)) return false;
+            // codLotto must be numeric; only type 4 has an empty one.
+            if (len > 0 && !Int32.TryParse(codLotto, out codL)) return false;
 
             minProtocollo = 0;
             // Server ranges always start at 0, so the maximum is totNre - 1, for example 99 for
