@@ -114,12 +114,14 @@ namespace Tests
         public void Pass_SendsThePrescriptionThenCancelsIt()
         {
             string nre = NuovoNre();
+            host.Professionisti["MED1"].Nome = "NICOLÒ";
             QueueEntry invio = Accoda("IMP0001", nre);
 
             plugin.Pass();
 
             Assert.Equal("S", Riga(invio).Status);
             Assert.Contains(nre, Riga(invio).Response);
+            Assert.Equal("NICOLÒ", server.Prescrizioni[nre].GetElementsByTagName("given", "urn:hl7-org:v3")[0].InnerText);
             Assert.Equal(Bianchi, Cda(nre, "//v3:recordTarget/v3:patientRole/v3:id[@root='2.16.840.1.113883.2.9.4.3.2']"));
             Assert.Equal("UNIV0101", Cda(nre, "//v3:recordTarget/v3:patientRole/v3:id[@root='2.16.840.1.113883.2.9.2.90.4.1']"));
             Assert.Equal(Medico, Cda(nre, "//v3:legalAuthenticator/v3:assignedEntity/v3:id"));

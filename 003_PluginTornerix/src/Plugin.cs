@@ -936,9 +936,9 @@ namespace Plugin_Tornerix
 											sb.AppendLine("Content-Transfer-Encoding: base64");
 											sb.AppendLine("");
 
-                // Encoding.ASCII turns every non-ASCII character into '?'. InsertLineBreaks wraps
+                // The CDA travels as UTF-8, as its XML declaration says. InsertLineBreaks wraps
                 // the base64 output at 76 characters per line.
-                string baseCDA = Convert.ToBase64String(Encoding.ASCII.GetBytes(dati), Base64FormattingOptions.InsertLineBreaks);
+                string baseCDA = Convert.ToBase64String(Encoding.UTF8.GetBytes(dati), Base64FormattingOptions.InsertLineBreaks);
                     
                     
                     sb.AppendLine(baseCDA);
@@ -1022,7 +1022,7 @@ namespace Plugin_Tornerix
 
 			sb.AppendLine("<v3:RCMR_IN000023UV02 xmlns:v3=\"urn:hl7-org:v3\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" ITSVersion=\"XML_1.0\">");
 					sb.AppendLine("<v3:id assigningAuthorityName=\"Azienda\" displayable=\"true\" extension=\"" + idMessaggio + "\" root=\"2.16.840.1.113883.2.9.2.90.3.1.4.3\" />");
-					sb.AppendLine("<v3:creationTime value=\"" + now.ToString("yyyyMMddHHmmss") + "+0200\"/>");
+					sb.AppendLine("<v3:creationTime value=\"" + now.ToString("yyyyMMddHHmmss") + now.ToString("zzz").Replace(":", "") + "\"/>");
 					sb.AppendLine("<v3:interactionId extension=\"RCMR_IN000002UV01\" root=\"2.16.840.1.113883.1.6\"/>");
 					sb.AppendLine("<v3:processingCode code=\"P\"/>");
 					sb.AppendLine("<v3:processingModeCode code=\"T\"/>");
@@ -1217,8 +1217,8 @@ namespace Plugin_Tornerix
                                 // These errors mean the document itself was rejected, so "W" is
                                 // returned and the entry is not retried. Every other 500 response
                                 // is thrown and ends up as a retryable "E".
-                                if (HasBlockingError(parseErrorInvio, out body)) {
-                                    errMessage = body;
+                                if (HasBlockingError(parseErrorInvio, out string blockingError)) {
+                                    errMessage = blockingError;
                                     return "W";
                                 }
 

@@ -26,6 +26,9 @@
         <assignedAuthor>
           <id root="2.16.840.1.113883.2.9.4.3.2" extension="{$inviante/PERSONA/codice_fiscale}"/>
           <code code="{$inviante/codice_regionale_mmg}"/>
+          <assignedPerson>
+            <name><family><xsl:value-of select="$inviante/PERSONA/cognome"/></family><given><xsl:value-of select="$inviante/PERSONA/nome_persona"/></given></name>
+          </assignedPerson>
         </assignedAuthor>
       </author>
       <legalAuthenticator>
