@@ -107,7 +107,7 @@ namespace CalreMex
 			ci.DateTimeFormat.LongDatePattern = NEKBIUHKHJ(-753541610 ^ -753534330);
 			DateTime? dtInizio = null;
 			if (!String.IsNullOrEmpty(dataInizio))
-				dtInizio = DateTime.Parse(dataInizio, ci); ;
+				dtInizio = DateTime.Parse(dataInizio, ci);
 
 
 			DateTime? dtFine = null;
@@ -178,7 +178,7 @@ namespace CalreMex
             }
             catch (Millennium.Security.PinException)
             {
-                return NEKBIUHKHJ(unchecked(-(1287309998)) ^ -1287318572); ;
+                return NEKBIUHKHJ(unchecked(-(1287309998)) ^ -1287318572);
             }
             catch (Exception)
             {
@@ -323,18 +323,18 @@ namespace CalreMex
                 {
 					// se ok -> update con idprescrizione salvato in DB
 
-					using(MilleDbStorage msX=new MilleDbStorage(connectionParams))
+					using(MilleDbStorage storage=new MilleDbStorage(connectionParams))
 					{
-						providerFactory = msX.ProviderFactory;
-						using (DbConnection ddx = CreateConnection())
+						providerFactory = storage.ProviderFactory;
+						using (DbConnection connection = CreateConnection())
 						{
-							if (msX.ScalarExecute(NEKBIUHKHJ(-1077895776 ^ -1077890842) + EscapeSql(cod_diag) + NEKBIUHKHJ(1795337674 ^ 1795326974)) == null)
+							if (storage.ScalarExecute(NEKBIUHKHJ(-1077895776 ^ -1077890842) + EscapeSql(cod_diag) + NEKBIUHKHJ(1795337674 ^ 1795326974)) == null)
 							{
-								msX.SqlExecute(NEKBIUHKHJ(98097567 ^ 98105253) + EscapeSql(cod_diag) + NEKBIUHKHJ(~1076298901 ^ -1076308890) + MilleBridgeUtility.getUid6() + NEKBIUHKHJ(887827795 ^ 887816799) + EscapeSql(info_esito) + NEKBIUHKHJ(-957960582 ^ -957972126) + EscapeSql(idPrescrizioneSunshine) + NEKBIUHKHJ(-1160521163 << 6 ^ -1258904876));
+								storage.SqlExecute(NEKBIUHKHJ(98097567 ^ 98105253) + EscapeSql(cod_diag) + NEKBIUHKHJ(~1076298901 ^ -1076308890) + MilleBridgeUtility.getUid6() + NEKBIUHKHJ(887827795 ^ 887816799) + EscapeSql(info_esito) + NEKBIUHKHJ(-957960582 ^ -957972126) + EscapeSql(idPrescrizioneSunshine) + NEKBIUHKHJ(-1160521163 << 6 ^ -1258904876));
 							}
 							else
 							{
-								msX.SqlExecute(NEKBIUHKHJ(-35433248 ^ -35423362) + EscapeSql(idPrescrizioneSunshine) + NEKBIUHKHJ(-2088709119 ^ -2088698909) + EscapeSql(cod_diag) + NEKBIUHKHJ(unchecked(-(-1166039484)) ^ 1166047112));
+								storage.SqlExecute(NEKBIUHKHJ(-35433248 ^ -35423362) + EscapeSql(idPrescrizioneSunshine) + NEKBIUHKHJ(-2088709119 ^ -2088698909) + EscapeSql(cod_diag) + NEKBIUHKHJ(unchecked(-(-1166039484)) ^ 1166047112));
 							}
 						}
 					}
@@ -405,7 +405,7 @@ namespace CalreMex
 
             request.AddJsonBody(scheda, NEKBIUHKHJ(-1438081783 >> 4 ^ -89868164));
             request.AddHeader(NEKBIUHKHJ(unchecked(-2034513083 + 2040039274) ^ 5530495), NEKBIUHKHJ(1011908202 >> 3 ^ 126500387) + token);
-            RestResponse response = (client.Execute(request));
+            RestResponse response = client.Execute(request);
 
 
             try

@@ -232,8 +232,7 @@ namespace CalreMex
                         {
                             while (reader.Read())
                             {
-                                HistoryEntry temp = HistoryEntry_From_Reader(reader);
-                                esito.Add(temp);
+                                esito.Add(HistoryEntry_From_Reader(reader));
                             }
                         }
                     }
@@ -248,17 +247,17 @@ namespace CalreMex
 
         private HistoryEntry HistoryEntry_From_Reader(DbDataReader reader)
         {
-            HistoryEntry temp = new HistoryEntry();
+            HistoryEntry entry = new HistoryEntry();
 
             // Throws if dateIns cannot be converted, which Find turns into a partial result.
-            temp.DateIns = Convert.ToDateTime(reader["dateIns"]);
-            temp.CfMedico = Convert.ToString(reader["cfMedico"]);
-            temp.CfPaziente = Convert.ToString(reader["cfPaziente"]);
-            temp.Operazione = Convert.ToString(reader["operazione"]);
-            temp.Request = Convert.ToString(reader["request"]);
-            temp.Response = Convert.ToString(reader["response"]);
+            entry.DateIns = Convert.ToDateTime(reader["dateIns"]);
+            entry.CfMedico = Convert.ToString(reader["cfMedico"]);
+            entry.CfPaziente = Convert.ToString(reader["cfPaziente"]);
+            entry.Operazione = Convert.ToString(reader["operazione"]);
+            entry.Request = Convert.ToString(reader["request"]);
+            entry.Response = Convert.ToString(reader["response"]);
 
-            return temp;
+            return entry;
         }
 
         #endregion

@@ -92,7 +92,7 @@ namespace CalreMex
             sbEnvelope.AppendLine("</soapenv:Body>");
             sbEnvelope.AppendLine("</soapenv:Envelope>");
 
-            String sWebServiceURI = "https://wse-med.rete.tornerix.it/aps/queryMMG";
+            String sWebServiceURI = URL_LISTAPAZIENTI;
 
             if(!String.IsNullOrEmpty(url))
             {
@@ -126,15 +126,15 @@ namespace CalreMex
             }
         }
         
-        private static void LogHttpResponse(HttpWebRequest o, HttpWebResponse response, string requestSent, string responseBody, string servicename)
+        private static void LogHttpResponse(HttpWebRequest request, HttpWebResponse response, string requestSent, string responseBody, string servicename)
         {
             string result = "";
             try
             {
                 result = string.Format("URI: {0} - ContentType:{1} - Request: {2} , Body:{3} " + System.Environment.NewLine,
-                                    o.RequestUri,
-                                    o.ContentType,
-                                    Newtonsoft.Json.JsonConvert.SerializeObject(o),
+                                    request.RequestUri,
+                                    request.ContentType,
+                                    Newtonsoft.Json.JsonConvert.SerializeObject(request),
                                     requestSent);
                 ManagerProxy.getInstance().DebugLogManager.LogRequest(result, "CalreMex", servicename, "", false);
 
@@ -291,7 +291,7 @@ namespace CalreMex
             sbEnvelope.AppendLine("</soapenv:Envelope>");
 
 
-            string sWebServiceURI = "https://wse-med.rete.tornerix.it/aps/hl7-dbsis-pers/services/PRPA_AR101304";
+            string sWebServiceURI = URL_ANAGRAFICA;
 
             if (!String.IsNullOrEmpty(url))
             {
@@ -364,7 +364,7 @@ namespace CalreMex
             sbEnvelope.AppendLine("</soapenv:Envelope>");
 
 
-            string sWebServiceURI = "https://wse-med.rete.tornerix.it/aps/hl7-dbsis-pers/services/PRPA_AR101304";
+            string sWebServiceURI = URL_ANAGRAFICA;
 
             if (!String.IsNullOrEmpty(url))
             {
@@ -411,7 +411,7 @@ namespace CalreMex
             sbRequest.AppendLine("</soapenv:Envelope>");
 
 
-            string sWebServiceURI = "https://cset.e.tornerix.it/apsfe/wsticket";
+            string sWebServiceURI = URL_ESENZIONI;
 
             if (!String.IsNullOrEmpty(url))
             {
@@ -461,7 +461,7 @@ namespace CalreMex
 
             string endpointUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("NRE_WEBSERVICE_URL","", "");
 
-            if (string.IsNullOrEmpty(endpointUrl)) endpointUrl= "https://apimed.regione.tornerix.it/InvioEventiGestioneNreMMG/v1";
+            if (string.IsNullOrEmpty(endpointUrl)) endpointUrl= URL_NRE;
 
             var sMessage = sbRequest.ToString();
             
@@ -531,7 +531,7 @@ namespace CalreMex
             string endpointUrl = (string)DAO.Millewin.ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("NRE_WEBSERVICE_URL","", "");
 
 
-            if (string.IsNullOrEmpty(endpointUrl)) endpointUrl = "https://apimed.regione.tornerix.it/InvioEventiGestioneNreMMG/v1";
+            if (string.IsNullOrEmpty(endpointUrl)) endpointUrl = URL_NRE;
 
             var sMessage = sbRequest.ToString();
            
@@ -592,7 +592,7 @@ namespace CalreMex
             sbRequest.AppendLine("</soap:Envelope>");
 
 
-            string endpointUrl = "https://pda.tix.it/pdav3/PDA/RFC251-EventoClinicoReqResPort_RegioneTornerixSanita/InvioEvento";
+            string endpointUrl = URL_VACCINI_SERVIZIO;
 
             if (!string.IsNullOrEmpty(url))
             {
@@ -864,7 +864,7 @@ namespace CalreMex
             sbEnvelope.AppendLine("</soapenv:Body>");
             sbEnvelope.AppendLine("</soapenv:Envelope>");
 
-            String sWebServiceURI = "https://wse-med-test.rete.tornerix.it/aps/acnFruitore";
+            String sWebServiceURI = URL_FLUSSI59BIS;
 
             if (!String.IsNullOrEmpty(url))
             {
@@ -952,7 +952,7 @@ namespace CalreMex
             sbEnvelope.AppendLine("</soapenv:Body>");
             sbEnvelope.AppendLine("</soapenv:Envelope>");
 
-            String sWebServiceURI = "https://wse-med.rete.tornerix.it/aps/patsum";
+            String sWebServiceURI = URL_PATSUM;
 
             if (!String.IsNullOrEmpty(url))
             {
@@ -961,19 +961,19 @@ namespace CalreMex
 
             String sMessage = sbEnvelope.ToString();
 
-            String sProprietyFile = "FALSE";
+            String sDebugEmul = "FALSE";
 
             if (ManagerProxy.getInstance() != null && ManagerProxy.getInstance().PropertiesManager != null)
             {
-                sProprietyFile = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("PATSUM_DEBUG_EMUL", "", "");
+                sDebugEmul = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("PATSUM_DEBUG_EMUL", "", "");
 
-                if (string.IsNullOrEmpty(sProprietyFile))
+                if (string.IsNullOrEmpty(sDebugEmul))
                 {
-                    sProprietyFile = "FALSE";
+                    sDebugEmul = "FALSE";
                 }
             }
 
-            if (Utility.GenericUtils.string2logic(sProprietyFile))
+            if (Utility.GenericUtils.string2logic(sDebugEmul))
             {
                 string sFileName = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"DEBUG"), "response.xml");
                 System.IO.File.WriteAllText(sFileName, sMessage);
@@ -1162,28 +1162,28 @@ namespace CalreMex
                 }
             }
 
-            CardData carddata2 = new CardData();
+            CardData newCardData = new CardData();
 
-            carddata2.Id = cert.GetSerialNumberString();
+            newCardData.Id = cert.GetSerialNumberString();
 
             if(!askPin)
             {
-                carddata2.Pin = GetPinFromFile(cfMedico);
+                newCardData.Pin = GetPinFromFile(cfMedico);
             }
-            carddata2.Pin = GetPin(carddata2, askPin, cfMedico);
+            newCardData.Pin = GetPin(newCardData, askPin, cfMedico);
 
 
-            Log.Debug("prima che ci sia pin in carddata:" + carddata2.Id);
+            Log.Debug("prima che ci sia pin in carddata:" + newCardData.Id);
 
-            cert = GetCertificateById(carddata2);
+            cert = GetCertificateById(newCardData);
 
-            SaveCertificateIdInFile(cfMedico,carddata2.Id);
-            SavePinForCertificateInFile(cfMedico, carddata2.Pin);
+            SaveCertificateIdInFile(cfMedico,newCardData.Id);
+            SavePinForCertificateInFile(cfMedico, newCardData.Pin);
            
 
 
             _certificate = cert;
-            _cardData = carddata2;
+            _cardData = newCardData;
             carddata = _cardData;
 
             return _certificate;
@@ -1466,7 +1466,7 @@ namespace CalreMex
             if (string.IsNullOrEmpty(sMethodName))
                 sMethodName = "msg";
 
-            string forceresponse = (string)DAO.Millewin.ManagerProxy.getInstance().DebugMessageManager.GetForcedExchangeFile("CalreMex", sMethodName, true);
+            string forceresponse = DAO.Millewin.ManagerProxy.getInstance().DebugMessageManager.GetForcedExchangeFile("CalreMex", sMethodName, true);
             if(!string.IsNullOrEmpty(forceresponse))            
                 return forceresponse;            
 
@@ -1574,26 +1574,26 @@ namespace CalreMex
                 using (WebResponse response = ex.Response)
                 {
                     var serializedValue = MilleUtilsExtensionMethods.Serialize<WebResponse>(response, false, null);
-                    string temp = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"DEBUG"), "webrespex.xml");
-                    string temp2 = response.Headers.ToString().Replace(System.Environment.NewLine, ";");
-                    string temp3 = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"DEBUG"), "webrespexheaders.txt");
+                    string responseFile = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"DEBUG"), "webrespex.xml");
+                    string responseHeaders = response.Headers.ToString().Replace(System.Environment.NewLine, ";");
+                    string headersFile = System.IO.Path.Combine(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"DEBUG"), "webrespexheaders.txt");
 
-                    string endpointUrlForDebug = "FALSE";
+                    string debugEmul = "FALSE";
                     if (ManagerProxy.getInstance() != null && ManagerProxy.getInstance().PropertiesManager != null)
                     {
-                        endpointUrlForDebug = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("NRE_WEBSERVICE_DEBUG_EMUL", "", "");
+                        debugEmul = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("NRE_WEBSERVICE_DEBUG_EMUL", "", "");
 
-                        if (string.IsNullOrEmpty(endpointUrlForDebug))
+                        if (string.IsNullOrEmpty(debugEmul))
                         {
-                            endpointUrlForDebug = "FALSE";
+                            debugEmul = "FALSE";
                         }
                     }
 
 
-                    if (Utility.GenericUtils.string2logic(endpointUrlForDebug))
+                    if (Utility.GenericUtils.string2logic(debugEmul))
                     {
-                        System.IO.File.WriteAllText(temp, serializedValue);
-                        System.IO.File.WriteAllText(temp3, temp2);
+                        System.IO.File.WriteAllText(responseFile, serializedValue);
+                        System.IO.File.WriteAllText(headersFile, responseHeaders);
                     }
                     string postedcontent = null;
                     
@@ -1601,11 +1601,11 @@ namespace CalreMex
                     {
                         postedcontent = new StreamReader(responseStream).ReadToEnd();
                     }
-                    HttpWebResponse hr = ((HttpWebResponse)response);
-                    LogHttpResponse(request, hr, message, postedcontent, sMethodName);
-                    if (hr == null)
+                    HttpWebResponse httpResponse = (HttpWebResponse)response;
+                    LogHttpResponse(request, httpResponse, message, postedcontent, sMethodName);
+                    if (httpResponse == null)
                         throw new Exception(postedcontent);
-                    throw new System.Web.HttpException((int)hr.StatusCode, postedcontent);
+                    throw new System.Web.HttpException((int)httpResponse.StatusCode, postedcontent);
                 }
             }
             catch (Exception)

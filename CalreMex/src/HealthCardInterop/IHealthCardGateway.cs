@@ -20,9 +20,9 @@ namespace HealthCardInterop
 		bool CardPresent { get; }
 
 		/// <summary>
-		/// The parameters keep their bare names p0 and p1; callers bind by position.
+		/// Callers bind the parameters by position.
 		/// </summary>
-		string GetCertificate(string p0, bool p1);
+		string GetCertificate(string cfMedico, bool askPin);
 
 		/// <summary>
 		/// Dates and results travel as plain strings; the stato value crosses COM as its underlying
