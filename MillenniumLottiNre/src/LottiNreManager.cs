@@ -157,13 +157,13 @@ namespace Millennium.LottiNre
         /// </summary>
         public void AggiungiLotto(string cfMedico, DateTime data, string codRegione, string codRagLotto, string identificativoLotto, string codLotto, int minProtocollo, int maxProtocollo)
         {
-            int minProtocollo1 = 0;
-            int maxProtocollo1 = 0;
+            int minProtocolloServer = 0;
+            int maxProtocolloServer = 0;
             int totNre = 0;
-            if (!CheckLotto(codRegione, codRagLotto, identificativoLotto, codLotto, out minProtocollo1, out maxProtocollo1, out totNre))
+            if (!CheckLotto(codRegione, codRagLotto, identificativoLotto, codLotto, out minProtocolloServer, out maxProtocolloServer, out totNre))
                 throw new LottiNreException(LOTTI_ERR_DATI_KO, "Dati Lotto non congruenti");
-            if (!CheckMinMaxProtocollo(ref minProtocollo, ref maxProtocollo, ref totNre, minProtocollo1, maxProtocollo1))
-                throw new LottiNreException(LOTTI_ERR_MINMAX_KO, "Dati Min e Max protocollo non congruenti " + minProtocollo + " - " + maxProtocollo + " - " + totNre + " - " + minProtocollo1 + " - " + maxProtocollo1);
+            if (!CheckMinMaxProtocollo(ref minProtocollo, ref maxProtocollo, ref totNre, minProtocolloServer, maxProtocolloServer))
+                throw new LottiNreException(LOTTI_ERR_MINMAX_KO, "Dati Min e Max protocollo non congruenti " + minProtocollo + " - " + maxProtocollo + " - " + totNre + " - " + minProtocolloServer + " - " + maxProtocolloServer);
 
             string nre = CalcolaNre(codRegione, codRagLotto, identificativoLotto, codLotto, minProtocollo);
 
@@ -579,16 +579,16 @@ namespace Millennium.LottiNre
 
         public static string GetInfoErrore(int nErrore)
         {
-            if (nErrore == 0) return "Lotto recuperato con successo";
-            if (nErrore == -1) return "Errore sql interno";
-            if (nErrore == -2) return "Dati lotto non congruenti";
-            if (nErrore == -3) return "Dati Min e Max protocollo non congruenti";
-            if (nErrore == -4) return "Deposito lotti cambiato di dispositivo";
-            if (nErrore == -5) return "Non riesco a inizializzare il deposito lotti";
-            if (nErrore == -6) return "Non riesco a trovare il lotto";
-            if (nErrore == -7) return "Non riesco a cancellare il lotto";
-            if (nErrore == -8) return "Errore nella chiamata http";
-            if (nErrore == -9) return "Errore nella chiamata al servizio internet";
+            if (nErrore == LOTTI_ERR_OK) return "Lotto recuperato con successo";
+            if (nErrore == LOTTI_ERR_SQL) return "Errore sql interno";
+            if (nErrore == LOTTI_ERR_DATI_KO) return "Dati lotto non congruenti";
+            if (nErrore == LOTTI_ERR_MINMAX_KO) return "Dati Min e Max protocollo non congruenti";
+            if (nErrore == LOTTI_ERR_SPOSTATO_DB) return "Deposito lotti cambiato di dispositivo";
+            if (nErrore == LOTTI_ERR_INIT_DB_FAIL) return "Non riesco a inizializzare il deposito lotti";
+            if (nErrore == LOTTI_ERR_NOT_FOUND) return "Non riesco a trovare il lotto";
+            if (nErrore == LOTTI_ERR_CANNOT_DELETE) return "Non riesco a cancellare il lotto";
+            if (nErrore == LOTTI_ERR_HTTP) return "Errore nella chiamata http";
+            if (nErrore == LOTTI_ERR_SOAP) return "Errore nella chiamata al servizio internet";
 			if (nErrore == LOTTI_ERR_BLOCK_CRED) return "Credenziali bloccate.\n Provvedere al rinnovo";
             // Codes from -10 down pick the shorter Bolzano texts when the active projects for the
             // nation mention bolzano; codes -11 and -16 have no text and end as unknown.

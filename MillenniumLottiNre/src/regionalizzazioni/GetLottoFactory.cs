@@ -39,7 +39,6 @@ namespace Millennium.LottiNre.regionalizzazioni
         /// </summary>
         public static IGetLotto GetLottiClient(string region, string url, X509Certificate2 SSLClientCertificate, bool isNRC)
 		{
-			IGetLotto getLottiClient = null;
 			if (isSac(region))
 			{
 				return new GetLottoSAC(false);
@@ -53,25 +52,25 @@ namespace Millennium.LottiNre.regionalizzazioni
 
             else if (BOLZANO.Equals(region) || UMBRIA.Equals(region))
 			{
-				string url2 = null;
+				string urlRegione = null;
 				// An explicit url wins; otherwise the regional setting is read, and if that is
 				// also empty GetLottoSAC falls back to its national address.
 				if (string.IsNullOrEmpty(url))
 				{
                     if (BOLZANO.Equals(region))
                     {
-                        url2 = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "BOLZANO_NRE_url", region);
+                        urlRegione = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "BOLZANO_NRE_url", region);
                     }
                     else if (UMBRIA.Equals(region))
                     {
-                        url2 = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "UMBRIA_NRE_url", region);
+                        urlRegione = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "UMBRIA_NRE_url", region);
                     }
                 }
 				else
 				{
-					url2 = url;
+					urlRegione = url;
 				}
-				return new GetLottoSAC(url2, null, false);
+				return new GetLottoSAC(urlRegione, null, false);
 			}
 			else
 			{
@@ -84,7 +83,7 @@ namespace Millennium.LottiNre.regionalizzazioni
 					return new GetLottoLiguria();
 				}
 			}
-			return getLottiClient;
+			return null;
 		}
 
 		/// <summary>

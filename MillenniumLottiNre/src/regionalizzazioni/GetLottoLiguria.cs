@@ -44,10 +44,10 @@ namespace  Millennium.LottiNre.regionalizzazioni
 			// by field into the shared LottoRicevutaNRE type.
 			NreRichiestaLottoWebReference.nreRichiestaLottoPort port = new NreRichiestaLottoWebReference.nreRichiestaLottoPort();
 
-			string reg_url_LIGURIA2 = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SAL_url_RecuperoLotti", codRegione);
+			string url = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "SAL_url_RecuperoLotti", codRegione);
 			// A regional setting overrides this production address.
-			if(string.IsNullOrEmpty(reg_url_LIGURIA2)) reg_url_LIGURIA2 = "https://salgw.regione.liguria.it/ricettaElettronicaServicesWeb/services/nreRichiestaLottoPort";//PRODUZIONE
-			port.Url= reg_url_LIGURIA2;
+			if(string.IsNullOrEmpty(url)) url = "https://salgw.regione.liguria.it/ricettaElettronicaServicesWeb/services/nreRichiestaLottoPort";//PRODUZIONE
+			port.Url= url;
 
 			NetworkCredential networkCredential = new NetworkCredential(user, pwd);
 			port.Credentials = networkCredential;

@@ -45,7 +45,7 @@ namespace  Millennium.LottiNre.regionalizzazioni
 
 			port.Url = url;
 
-			X509Certificate2 cert=GetSSLCertificateName();			
+			X509Certificate2 cert=GetSSLCertificate();			
             if (cert!=null) port.ClientCertificates.Add(cert);
 
 			NetworkCredential networkCredential = new NetworkCredential(user, pwd);
@@ -127,13 +127,13 @@ namespace  Millennium.LottiNre.regionalizzazioni
 		/// Tries the CA certificate first and the server certificate second; returns null if
 		/// neither is configured for region 010.
 		/// </summary>
-		static private X509Certificate2 GetSSLCertificateName()
+		static private X509Certificate2 GetSSLCertificate()
         {
-            X509Certificate2 cert1 = ManagerProxy.getInstance().CertManager.getResourceForRegion(@"cert\SIRPE\CASistemaPiemonte.cer", "010");
-            if (cert1 != null) return cert1;
+            X509Certificate2 cert = ManagerProxy.getInstance().CertManager.getResourceForRegion(@"cert\SIRPE\CASistemaPiemonte.cer", GetLottoFactory.PIEMONTE);
+            if (cert != null) return cert;
             else
             {
-                return ManagerProxy.getInstance().CertManager.getResourceForRegion(@"cert\SIRPE\svc-sanita-internet.reteunitaria.piemonte.it.crt", "010");
+                return ManagerProxy.getInstance().CertManager.getResourceForRegion(@"cert\SIRPE\svc-sanita-internet.reteunitaria.piemonte.it.crt", GetLottoFactory.PIEMONTE);
             }
 		}
 
@@ -144,7 +144,7 @@ namespace  Millennium.LottiNre.regionalizzazioni
 			if (sslPolicyErrors == SslPolicyErrors.None) return true;
 			if (sslPolicyErrors != SslPolicyErrors.RemoteCertificateChainErrors || certificate == null) return false;
 
-			X509Certificate2 regionalCert = GetSSLCertificateName();
+			X509Certificate2 regionalCert = GetSSLCertificate();
 			if (regionalCert == null) return false;
 
 			X509Chain regionalChain = new X509Chain();
@@ -167,7 +167,7 @@ namespace  Millennium.LottiNre.regionalizzazioni
 		/// </summary>
 		static private string UrlFromRegistry(string RegStr)
 		{
-			object url = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", RegStr, "010");
+			object url = ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", RegStr, GetLottoFactory.PIEMONTE);
 			if(url==null) 
 			{
 				return string.Empty;

@@ -57,13 +57,13 @@ namespace Millennium.LottiNre.regionalizzazioni
             {
                 cert = SSLClientCertificate;
             }
-            else if (codRegione.Equals("041") && IsDematMillelight((string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "Bolzano_Demat_Millelight", codRegione)))
+            else if (codRegione.Equals(GetLottoFactory.BOLZANO) && IsDematMillelight((string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "Bolzano_Demat_Millelight", codRegione)))
             {
                 // Recupero parametri di configurazione per uso corretto certificato SSL (local)
                 string s_Cert_store_location_for_local_debug = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "Cert_store_location_for_local_debug", codRegione);
 
                 // LETTURA PARAMETRI da Resources. se DB_DELETE(NULL) si applica il settaggio default
-                bool Cert_store_location_for_local_debug = "1".Equals(s_Cert_store_location_for_local_debug) ? true : false;
+                bool Cert_store_location_for_local_debug = "1".Equals(s_Cert_store_location_for_local_debug);
                                 
                 // Recupero Certificato SSL (local)/(PROD)
                 string s_Bolzano_Certificate_SerialNumber = (string)ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "Bolzano_Certificate_SerialNumber", codRegione);                
@@ -106,7 +106,7 @@ namespace Millennium.LottiNre.regionalizzazioni
 
             //03. Inizializzazione servizio
             RichiestaLottoServiceReference.nreRichiestaLottoPort port;
-			// Setup failures become code -8 so callers see one code for configuration problems.
+			// Setup failures become LOTTI_ERR_HTTP so callers see one code for configuration problems.
 			try
             {
                 port = new RichiestaLottoServiceReference.nreRichiestaLottoPort();
@@ -121,7 +121,7 @@ namespace Millennium.LottiNre.regionalizzazioni
             catch (Exception e)
             {
                 logger.Error(e.Message, e);
-                throw new LottiNreException(-8, e.Message);
+                throw new LottiNreException(LottiNreManager.LOTTI_ERR_HTTP, e.Message);
             }
 
             // Impostazione del Web Proxy in base alla stazione
@@ -183,15 +183,15 @@ namespace Millennium.LottiNre.regionalizzazioni
             if (risposta == null)
             {
                 logger.Error("Richiesta lotto: Risposta nulla");
-                throw new LottiNreException(-9, "Richiesta lotto: Risposta nulla");
+                throw new LottiNreException(LottiNreManager.LOTTI_ERR_SOAP, "Richiesta lotto: Risposta nulla");
             }
-            // Null response and non-"00" result both use -9; the service text and code go into the
+            // Null response and non-"00" result both use LOTTI_ERR_SOAP; the service text and code go into the
             // message.
             if (!"00".Equals(risposta.CodEsito))
             {
                 logger.Error("Richiesta lotto: Esito non buono. Ricevuto codice " + risposta.CodEsito);
                 string s = string.IsNullOrEmpty(risposta.Esito) ? "" : risposta.Esito;
-                throw new LottiNreException(-9, s + " (" + risposta.CodEsito + ")");
+                throw new LottiNreException(LottiNreManager.LOTTI_ERR_SOAP, s + " (" + risposta.CodEsito + ")");
             }
 
 			return risposta;
@@ -200,13 +200,13 @@ namespace Millennium.LottiNre.regionalizzazioni
         private int DecodeErrorCodeFromMessage(string message)
         {
             // Checked in this order; a message matching several phrases gets the first code, e.g.
-            // "password scaduta" with "credenziali invalide" gives -14.
-            if (message.ToLower().Contains("rejected by policy")) return -13;
-            else if (message.ToLower().Contains("password scaduta")) return -14;
-            else if (message.ToLower().Contains("utente scaduto") || message.ToLower().Contains("utente disabilitato")) return -15;
-            else if (message.ToLower().Contains("credenziali invalide")) return -12;
-            else if (message.ToLower().Contains("utente non valido")) return -17;
-            else return -8;
+            // "password scaduta" with "credenziali invalide" gives LOTTI_ERR_SERV_PASSW_EXPIRED.
+            if (message.ToLower().Contains("rejected by policy")) return LottiNreManager.LOTTI_ERR_SERV_AUTHENTICATION_ERROR;
+            else if (message.ToLower().Contains("password scaduta")) return LottiNreManager.LOTTI_ERR_SERV_PASSW_EXPIRED;
+            else if (message.ToLower().Contains("utente scaduto") || message.ToLower().Contains("utente disabilitato")) return LottiNreManager.LOTTI_ERR_SERV_USER_DISABLED;
+            else if (message.ToLower().Contains("credenziali invalide")) return LottiNreManager.LOTTI_ERR_SERV_CRED_NOT_VALID;
+            else if (message.ToLower().Contains("utente non valido")) return LottiNreManager.LOTTI_ERR_SERV_USER_INVALID;
+            else return LottiNreManager.LOTTI_ERR_HTTP;
         }
         #endregion
 
