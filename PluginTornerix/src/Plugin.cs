@@ -40,7 +40,7 @@ namespace Plugin_Tornerix
         /// The unit is milliseconds (2 minutes).
         /// </summary>
         const int _long_interval				= 120000;
-		readonly TornerixManager tc				= new TornerixManager();
+		readonly TornerixManager tornerixManager = new TornerixManager();
         private bool _showProgress				= false;
         private int _numtentativi				= 0;
 		private bool myEnvReady					= false;
@@ -75,8 +75,8 @@ namespace Plugin_Tornerix
 
                 if (!string.IsNullOrEmpty(mmf_carddata)) {
                     Logger.Debug("_cd is not null");
-                    _carddata = tc.Deserialize(mmf_carddata);
-                    tc.SetCardData(_carddata);
+                    _carddata = tornerixManager.Deserialize(mmf_carddata);
+                    tornerixManager.SetCardData(_carddata);
                 } else {
                     Logger.Debug("_cd is null");
                 }
@@ -87,9 +87,9 @@ namespace Plugin_Tornerix
             if (_carddata == null) {
                 try {
                     CardData cd = new CardData();
-                    tc.GetCertificate(Globals.User.CodiceFiscale, false, out cd);
+                    tornerixManager.GetCertificate(Globals.User.CodiceFiscale, false, out cd);
                     _carddata = cd;
-                    tc.SetCardData(_carddata);
+                    tornerixManager.SetCardData(_carddata);
                 } catch (Exception ex) {
                     Logger.Error("Rilevata eccezione nel recupero del certificato", ex);
                     throw;
@@ -255,7 +255,7 @@ namespace Plugin_Tornerix
                 int tot = entries.Count;
                 foreach (QueueEntry row in entries)
                 {
-						string TORNERIX_ID = null;
+						string cfPaziente = null;
 						conta++;
                         // Entries queued by other users on the same workstation are skipped. Only
                         // the logged-in user's certificate can send them.
@@ -273,7 +273,7 @@ namespace Plugin_Tornerix
                             }
 
                             try {
-                                row.Data = CreaCda(row.DataSend, out TORNERIX_ID);
+                                row.Data = CreaCda(row.DataSend, out cfPaziente);
 								
 								// A CDA that could not be produced is parked as "W" and never
 								// retried automatically.
@@ -320,7 +320,7 @@ namespace Plugin_Tornerix
                         {
                             // For an already built CDA, the patient fiscal code is read back from
                             // it. The result is null if the CDA has no such id.
-                            TORNERIX_ID = GetCfPazienteFromCda(row.Data);
+                            cfPaziente = GetCfPazienteFromCda(row.Data);
                         }
 						
 						var data = row.Data;
@@ -340,7 +340,7 @@ namespace Plugin_Tornerix
 							Logger.Debug(messageContent);
 							
 							string msgErr = "";
-							string result = SendPrescription(TORNERIX_ID, messageContent, out msgErr);
+							string result = SendPrescription(cfPaziente, messageContent, out msgErr);
 							// A "P" result (prescription locked) is stored as "E" so the entry is
 							// picked up again by the next pass. The switch still sees the raw "P".
 							row.Status = result == "P" ? "E" : result;
@@ -569,12 +569,12 @@ namespace Plugin_Tornerix
         /// certificate has been chosen.
         /// </summary>
         private bool InternalInitializeEnviroment(bool getCertificate) {
-            string errcipherbase64 = string.Empty;
+            string errMessage = string.Empty;
             string cfMedico = Globals.User.CodiceFiscale;
-            bool go = InternalNoCredenziali();
-            if (go)
+            bool noCred = InternalNoCredenziali();
+            if (noCred)
                 return false;
-            Logger.Info("noCred :" + go.ToString());
+            Logger.Info("noCred :" + noCred.ToString());
             bool noCard = false;
 
             ctrlMain main = (ctrlMain)_mainInterface;
@@ -582,7 +582,7 @@ namespace Plugin_Tornerix
             try {
                 if (getCertificate) {
                     CardData cd = null;
-                    X509Certificate2 cert = tc.GetCertificate(cfMedico, noCard, out cd);
+                    X509Certificate2 cert = tornerixManager.GetCertificate(cfMedico, noCard, out cd);
                     if (cert == null) {
                         Logger.Error("Nessun certificato scelto.");
                         OnNotify(new NotifyArgs(NotifyType.Error, "Smart Card Manager", "Nessun certificato scelto. L'invio prescrizioni alla Regione Tornerix non è stato avviato."));
@@ -593,13 +593,13 @@ namespace Plugin_Tornerix
                 Logger.Error(pex.Message);
 				Logger.Error("Tipo Errore:" + pex.InnerException.GetType().ToString());
 				Logger.Error(pex.InnerException.Message);
-                errcipherbase64 = pex.Message + "\nMessaggio originale: [" + pex.InnerException.Message + "]"; 
-                OnNotify(new NotifyArgs(NotifyType.Error, "Smart Card Manager", errcipherbase64));
+                errMessage = pex.Message + "\nMessaggio originale: [" + pex.InnerException.Message + "]"; 
+                OnNotify(new NotifyArgs(NotifyType.Error, "Smart Card Manager", errMessage));
                 return false;
             } catch (Exception ex) {
-                errcipherbase64 = ex.Message;
+                errMessage = ex.Message;
                 Logger.Error(ex.Message);
-                OnNotify(new NotifyArgs(NotifyType.Error, "Smart Card Manager", errcipherbase64));
+                OnNotify(new NotifyArgs(NotifyType.Error, "Smart Card Manager", errMessage));
                 return false;
             }
             OnSendMessage(new SendMessageArgs("ADD_PLUGIN_TO_LIST_FOR_CLOSE" + "|" + _name));
@@ -640,39 +640,39 @@ namespace Plugin_Tornerix
             // The temp files are named after the prescription id, so two entries with the same id
             // share them. The input file is deleted first so that a stale file cannot pass the
             // existence check below.
-            string filepath1_name = "imp_" + id_impegnativa + ".xml";
-            string filepath2_name = "imp_" + id_impegnativa + "_R.xml";
+            string filenameImpegnativa = "imp_" + id_impegnativa + ".xml";
+            string filenameCda = "imp_" + id_impegnativa + "_R.xml";
 
-            string filepath1 = Path.Combine(tempPath, filepath1_name);
-            string filepath2 = Path.Combine(tempPath, filepath2_name);
+            string filepathImpegnativa = Path.Combine(tempPath, filenameImpegnativa);
+            string filepathCda = Path.Combine(tempPath, filenameCda);
 
             try {
                 cfPaziente = null;
 
                  //delete files
-                if (File.Exists(filepath1))
-                    File.Delete(filepath1);
+                if (File.Exists(filepathImpegnativa))
+                    File.Delete(filepathImpegnativa);
 
-                Globals.Millewin.GeneraXmlImpegnativa(id_paziente, id_impegnativa, filepath1);
+                Globals.Millewin.GeneraXmlImpegnativa(id_paziente, id_impegnativa, filepathImpegnativa);
 
                 // If the host wrote no file, null is returned and the caller parks the entry as
                 // "W".
-                if (!File.Exists(filepath1))
+                if (!File.Exists(filepathImpegnativa))
                     return null;
 
                 XmlDocument originalDoc = new XmlDocument();
 
                 
                 string xmlImpegnativa = null;
-                using (StreamReader sr = new StreamReader(filepath1)) {
+                using (StreamReader sr = new StreamReader(filepathImpegnativa)) {
                     xmlImpegnativa = sr.ReadToEnd();
                     if (string.IsNullOrEmpty(xmlImpegnativa))
                         return null;
                     originalDoc.LoadXml(xmlImpegnativa);
                 }
 
-                XmlNode professionalNode = originalDoc.SelectSingleNode("//Publ_Impegnativa/Elenco_impegnative");
-                if (professionalNode == null) {
+                XmlNode elencoImpegnativeNode = originalDoc.SelectSingleNode("//Publ_Impegnativa/Elenco_impegnative");
+                if (elencoImpegnativeNode == null) {
                     return null;
                 }
 
@@ -682,12 +682,12 @@ namespace Plugin_Tornerix
                     throw new TornerixException(0, "Impossibile determinare il codice fiscale!");
                 }
 
-                XmlNode professionalNodes = professionalNode.SelectSingleNode("IMPEGNATIVA");
+                XmlNode impegnativaNode = elencoImpegnativeNode.SelectSingleNode("IMPEGNATIVA");
 				// The NRE from the queue parameters fills id_aggiuntivo only when the exported
 				// value is empty. A missing attribute throws, and the exception is rewrapped
 				// below.
-				if (string.IsNullOrEmpty(professionalNodes.Attributes["id_aggiuntivo"].Value)){
-					professionalNodes.Attributes["id_aggiuntivo"].Value = NRE;
+				if (string.IsNullOrEmpty(impegnativaNode.Attributes["id_aggiuntivo"].Value)){
+					impegnativaNode.Attributes["id_aggiuntivo"].Value = NRE;
 				}
 				
                  XmlNode mmgNode = originalDoc.SelectSingleNode("//Publ_Impegnativa/Intestazione");
@@ -696,13 +696,13 @@ namespace Plugin_Tornerix
                 // The sender and owner doctor blocks are built from the host's professional
                 // records only when the export lacks them.
                 if (senderNode == null) {
-                    senderNode = CreaFirmatario(originalDoc, professionalNodes);
+                    senderNode = CreaFirmatario(originalDoc, impegnativaNode);
                     mmgNode.AppendChild(senderNode);
                 }
 
                 XmlNode titolareNode = mmgNode.SelectSingleNode("MEDICO_TITOLARE");
                 if (titolareNode == null) {
-                    titolareNode = CreaTitolare(originalDoc, professionalNodes);
+                    titolareNode = CreaTitolare(originalDoc, impegnativaNode);
                     mmgNode.AppendChild(titolareNode);
                 }
 
@@ -715,21 +715,21 @@ namespace Plugin_Tornerix
                     throw new TornerixException(0, "Impossibile determinare il paziente!");
 
                 // The modified document must be saved before the transform, because the XSLT reads
-                // from filepath1 and not from memory.
-                originalDoc.Save(filepath1);
+                // from filepathImpegnativa and not from memory.
+                originalDoc.Save(filepathImpegnativa);
 
                 XslCompiledTransform xsltTransf = new XslCompiledTransform();
 
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("Plugin_Tornerix.Resources.MW_PUBL_IMPEGNATIVA_to_CDA2_TORNERIX.xsl")) {
                     using (XmlTextReader tr = new XmlTextReader(s)) {
                         xsltTransf.Load(tr);
-                        xsltTransf.Transform(filepath1, filepath2);
+                        xsltTransf.Transform(filepathImpegnativa, filepathCda);
                     }
                 }
 
                 XmlDocument transformDoc = new XmlDocument();
 
-                transformDoc.Load(filepath2);
+                transformDoc.Load(filepathCda);
 
                 XmlNamespaceManager manager = new XmlNamespaceManager(transformDoc.NameTable);
                 manager.AddNamespace("v3", "urn:hl7-org:v3");
@@ -739,11 +739,11 @@ namespace Plugin_Tornerix
 
                 // aggiungi id universale dopo il codice fiscale
                 if (!string.IsNullOrEmpty(idUniversale)) {
-                    XmlNode backbone2 = transformDoc.SelectSingleNode("//v3:ClinicalDocument/v3:recordTarget/v3:patientRole", manager);
-                    XmlNode node2r = transformDoc.SelectSingleNode("//v3:ClinicalDocument/v3:recordTarget/v3:patientRole/v3:id[@root=\"2.16.840.1.113883.2.9.4.3.2\"]", manager);
+                    XmlNode patientRoleNode = transformDoc.SelectSingleNode("//v3:ClinicalDocument/v3:recordTarget/v3:patientRole", manager);
+                    XmlNode cfNode = transformDoc.SelectSingleNode("//v3:ClinicalDocument/v3:recordTarget/v3:patientRole/v3:id[@root=\"2.16.840.1.113883.2.9.4.3.2\"]", manager);
 
                     XmlElement id_universale = transformDoc.CreateElement("id", "urn:hl7-org:v3");
-                    backbone2.InsertAfter(id_universale, node2r);
+                    patientRoleNode.InsertAfter(id_universale, cfNode);
                     XmlAttribute root = transformDoc.CreateAttribute("root");
                     root.Value = "2.16.840.1.113883.2.9.2.90.4.1";
                     id_universale.Attributes.Append(root);
@@ -812,9 +812,9 @@ namespace Plugin_Tornerix
         {   
 			XmlNode mmgNode = originalDoc.CreateElement("MMG");
 				//CODICE REGIONALE MMG
-				XmlNode mmgNodeCodice1 = originalDoc.CreateElement("codice_regionale_mmg");
-				mmgNodeCodice1.InnerText = medico.CodiceRegionale;
-				mmgNode.AppendChild(mmgNodeCodice1);
+				XmlNode mmgNodeCodice = originalDoc.CreateElement("codice_regionale_mmg");
+				mmgNodeCodice.InnerText = medico.CodiceRegionale;
+				mmgNode.AppendChild(mmgNodeCodice);
 					//PERSONA
 					XmlNode mmgNodePersona = originalDoc.CreateElement("PERSONA");
 					mmgNode.AppendChild(mmgNodePersona);
@@ -857,13 +857,13 @@ namespace Plugin_Tornerix
 			IdMwUser idmw = IdMwUser.GetIdMw(nodoImpegnativa.SelectSingleNode("id_medico_titolare_mw").InnerText);
             User medico = Globals.Millewin.GetProfessionista(idmw);
             
-			XmlNode backdoor = originalDoc.CreateElement("MEDICO_TITOLARE");
+			XmlNode titolareNode = originalDoc.CreateElement("MEDICO_TITOLARE");
 			
-			XmlNode backbane = CreaNodoMMG(originalDoc, medico);
+			XmlNode mmgNode = CreaNodoMMG(originalDoc, medico);
 			
-			backdoor.AppendChild(backbane);
+			titolareNode.AppendChild(mmgNode);
 			
-			return backdoor;	
+			return titolareNode;	
 				
         }
 
@@ -1141,13 +1141,13 @@ namespace Plugin_Tornerix
 			}
 
             bool noCard = false;
-            CardData _cd = null;
+            CardData cd = null;
             // The client certificate is read from the doctor's smart card on every send. A card
             // failure throws before anything is written.
-            req.ClientCertificates.Add(tc.GetCertificate(cfMedico, noCard, out _cd));
+            req.ClientCertificates.Add(tornerixManager.GetCertificate(cfMedico, noCard, out cd));
 
-            Stream nextRequest = req.GetRequestStream();
-            using (StreamWriter swr = new StreamWriter(nextRequest)) {
+            Stream requestStream = req.GetRequestStream();
+            using (StreamWriter swr = new StreamWriter(requestStream)) {
                 swr.WriteLine(soapMessage);
                 swr.Close();
             }
@@ -1155,8 +1155,8 @@ namespace Plugin_Tornerix
             string read = string.Empty;
             try {
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
-                        if (nextRequest != null)
-                            nextRequest.Close();
+                        if (requestStream != null)
+                            requestStream.Close();
                         if (resp != null) {
                             // A non-OK response is thrown here and reaches the outer catch, which
                             // logs and rethrows it.
@@ -1180,8 +1180,8 @@ namespace Plugin_Tornerix
                     }
                 }catch(WebException webex)
                 {
-                    if (nextRequest != null)
-                    nextRequest.Close();
+                    if (requestStream != null)
+                    requestStream.Close();
                     // No response means a transport failure. A TLS handshake problem becomes a
                     // CardException, so the user is told to reopen the application rather than
                     // seeing a rejection.
@@ -1199,7 +1199,7 @@ namespace Plugin_Tornerix
 
                         Logger.Error(code);
 
-                        var body = null as string;
+                        string body = null;
                         using (Stream data = response.GetResponseStream()) {
 							body = new StreamReader(data).ReadToEnd();
 							
@@ -1250,8 +1250,8 @@ namespace Plugin_Tornerix
             {
                 // Every exception, including those raised above, is logged to the per-doctor file
                 // and rethrown to DoWork.
-                if(nextRequest!=null)
-                    nextRequest.Close();
+                if(requestStream!=null)
+                    requestStream.Close();
 
                 strBody = ex.Message;
                 InternalLogMessage(cfMedico, "EPRESCRIPTION", "RESPONSE", strBody, false);
@@ -1279,8 +1279,8 @@ namespace Plugin_Tornerix
 		}
         private bool HasBlockingError(List<ErroreInvio> errors, out string errorText)
         {
-			for(int ins = 0; ins < errors.Count; ins++){
-				ErroreInvio err = errors[ins];
+			for(int i = 0; i < errors.Count; i++){
+				ErroreInvio err = errors[i];
 				// Matching is case-insensitive on the description and by exact code otherwise. The
 				// first error in the list that matches decides the message shown.
 				if (err.Descrizione.ToLower().Contains("cda eprescription non valido")){
@@ -1411,7 +1411,7 @@ namespace Plugin_Tornerix
 
         private void SetCardManager()
         {
-            if (tc.ContaLettori == 0)
+            if (tornerixManager.ContaLettori == 0)
             {
                 _host.Feedback("Lettore di Smart Card assente. Riconnetterlo e riavviare l'applicazione",this);
             }
@@ -1441,8 +1441,8 @@ namespace Plugin_Tornerix
             Logger.Debug("PropertySet - Name: " + name);
             if (!"card_data".Equals(name))
                 return;
-            _carddata = tc.Deserialize(value);
-            tc.SetCardData(_carddata);
+            _carddata = tornerixManager.Deserialize(value);
+            tornerixManager.SetCardData(_carddata);
             // New card data from the host replaces any cached data and re-runs certificate
             // initialisation.
             myEnvReady = InternalInitializeEnviroment(true);
