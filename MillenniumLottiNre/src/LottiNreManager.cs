@@ -246,13 +246,9 @@ namespace Millennium.LottiNre
 
         public List<Lotto> GetListaLottiValidi(string cfMedico)
         {
-            List<Lotto> lista = new List<Lotto>();
-
             try
             {
-                lista = dao.GetListaLottiValidi(cfMedico);
-
-                return lista;
+                return dao.GetListaLottiValidi(cfMedico);
             }
             catch (Exception e)
             {
@@ -262,12 +258,9 @@ namespace Millennium.LottiNre
 
         public List<string> GetListaCodiciFiscali()
         {
-            List<string> lSDati = new List<string>();
-
             try
             {
-                lSDati = dao.GetListaCodiciFiscali();
-                return lSDati;
+                return dao.GetListaCodiciFiscali();
             }
             catch (Exception e)
             {
@@ -559,12 +552,10 @@ namespace Millennium.LottiNre
             if (identificativoLotto.Length != 1) return false;
             if (codRagLotto.Length != 2) return false;
 
-            int i = 0;
-            if (!Int32.TryParse(identificativoLotto, out i)) return false;
+            if (!Int32.TryParse(identificativoLotto, out _)) return false;
 
-            int codL = 0;
             // codLotto must be numeric; only type 4 has an empty one.
-            if (len > 0 && !Int32.TryParse(codLotto, out codL)) return false;
+            if (len > 0 && !Int32.TryParse(codLotto, out _)) return false;
 
             minProtocollo = 0;
             // Server ranges always start at 0, so the maximum is totNre - 1, for example 99 for
